@@ -40,7 +40,7 @@ namespace RecordLinkingFramework
 
     public NormalizedPlace NormalizePlace(string placeString)
     {
-      PlaceParserList places = new PlaceParserList();
+      PlaceParserList places = new PlaceParserList(placeString);
       return CreateNormalizedPlace(places);
     }
 

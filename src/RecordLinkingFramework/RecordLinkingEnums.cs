@@ -18,6 +18,16 @@ namespace RecordLinkingFramework
     };
 
     /// <summary>
+    /// Where an individual score stands against the minimum individual score.
+    /// </summary>
+    public enum MatchScore
+    {
+        ScoreBelowThreshold = -2,
+        ScoreZero = 0,
+        ScoreAboveThreshold = 1
+    };
+
+    /// <summary>
     /// Event type values
     /// </summary>
     public enum EventType

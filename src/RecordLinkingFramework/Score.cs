@@ -739,7 +739,7 @@ namespace RecordLinkingFramework
             int bestScore = int.MinValue;
             if (person != null)
             {
-                List<FamilyRelation> marriages = person.Marriages;
+                RelationCollection marriages = person.Marriages;
                 foreach (FamilyRelation marriage in marriages)
                 {
                     SourceRecord spouseSourceRecord = marriage.FamilyId.GetSpouse(person.Source);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml; 
 
-using SharedUtility = FTM.Shared.SharedUtility;
+using SharedUtility;
 
 using FTM.Shared.GlobalCachingProvider;
 

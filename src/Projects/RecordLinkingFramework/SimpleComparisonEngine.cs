@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using SharedUtility = FTM.Shared.SharedUtility;
+using SharedUtility;
 
 namespace RecordLinkingFramework
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using RecordLinkingFramework.PersonTreeAnalysis;
 using FTM.Shared;
 
 namespace RecordLinkingFramework

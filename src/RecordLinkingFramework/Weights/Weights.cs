@@ -16,6 +16,11 @@ namespace RecordLinkingFramework
 	{
 		public static int defaultWeight = 70;
 
+		// The positions of the name parts compared: the surname, the first given name, then the middle names.
+		public const int lastNameCompareIndex = 0;
+		public const int firstNameCompareIndex = 1;
+		public const int firstMiddleNameCompareIndex = 2;
+
 		private static bool initialized = false;
 		private static int charactersPerEntry = 45;
 

@@ -376,7 +376,7 @@ namespace RecordLinkingFramework
           FamilyRelation targetFamily;
           MatchType matchType = comparisonEngine.MatchFamilyRelation(combineFamily, compositePerson.Parents, out targetFamily);
 
-          if (matchType == MatchType.exactMatch)
+          if (matchType == MatchType.fullMatch)
           {
             CombineSiblings(consolidationTable, targetFamily, compositePerson, combinePerson);
           }
@@ -441,7 +441,7 @@ namespace RecordLinkingFramework
           FamilyRelation targetFamily;
           MatchType matchType = comparisonEngine.MatchFamilyRelation(fullCombineFamily, compositePerson.Marriages, out targetFamily);
 
-          if (matchType == MatchType.exactMatch)
+          if (matchType == MatchType.fullMatch)
           {
             CombineMarriage(consolidationTable, targetFamily, combineFamily, compositePerson);
           }
