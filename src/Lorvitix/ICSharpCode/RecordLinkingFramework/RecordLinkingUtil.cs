@@ -10,6 +10,30 @@ namespace RecordLinkingFramework
 {
 	internal static class RecordLinkingUtil
 	{
+		// Runs a command: RecordLinkingFramework <Command> "<name=value;name=value...>" [ReportingLevel]
+		public static int Main(string[] args)
+		{
+			Type utilType = args.Length < 2 ? null : Type.GetType("RecordLinkingFramework." + args[0] + "Util");
+			if(utilType == null || !typeof(RecordLinkingUtilBase).IsAssignableFrom(utilType))
+			{
+				Console.Error.WriteLine("Usage: RecordLinkingFramework <Command> \"<name=value;name=value...>\" [ReportingLevel]");
+				Console.Error.WriteLine("Commands: ComparePerson, GetPerson, GetPartition, TestCompare, GenerateData, ConvertGedcom");
+				return 1;
+			}
+			try
+			{
+				RecordLinkingUtilBase util = (RecordLinkingUtilBase) Activator.CreateInstance(utilType, args[1], args.Length > 2 ? args[2] : "Info");
+				util.RunTest();
+				return 0;
+			}
+			catch(Exception e)
+			{
+				Console.Out.Flush();
+				Console.Error.WriteLine(e is System.Reflection.TargetInvocationException ? e.InnerException.Message : e.Message);
+				return 1;
+			}
+		}
+
 		public static string GetName(Person person)
 		{
 			string name = person.Source.ToString();

@@ -13,6 +13,11 @@ namespace RecordLinkingFramework
 
 		public RecordLinkingUtilBase(string config, string reportingLevelString)
 		{
+			foreach(string pair in config.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries))
+			{
+				string[] nameValue = pair.Split(new char[] {'='}, 2);
+				if(nameValue.Length == 2) options[nameValue[0].Trim()] = nameValue[1].Trim();
+			}
 			ReportingLevelString = reportingLevelString;
 			Monitor.Handler = new WriterMonitorHandler(Console.Out, (ReportingLevel) Enum.Parse(typeof(ReportingLevel), ReportingLevelString));
 			string environment = GetConfigString("environment", null);
