@@ -18,11 +18,20 @@ namespace RecordLinkingFramework.Tests
 		// samples/memory.xml with its relative table paths pointed at the test output, and the engine switched if asked.
 		public static string MemoryConfig(string engineClass = "ProbabilisticComparisonEngine")
 		{
-			string text = File.ReadAllText(Path("memory.xml"))
+			return Config("memory.xml", "class='ProbabilisticComparisonEngine'", "class='" + engineClass + "'");
+		}
+
+		// A sample configuration with its relative table paths pointed at the test output and the given (old, new) replacements.
+		public static string Config(string sample, params string[] replacements)
+		{
+			string text = File.ReadAllText(Path(sample))
 				.Replace("value='WeightTables'", "value='" + System.IO.Path.Combine(AppContext.BaseDirectory, "WeightTables") + "'")
-				.Replace("name='tableDirectory' value='.'", "name='tableDirectory' value='" + AppContext.BaseDirectory + "'")
-				.Replace("class='ProbabilisticComparisonEngine'", "class='" + engineClass + "'");
-			return WriteTemp("memory.xml", text);
+				.Replace("name='tableDirectory' value='.'", "name='tableDirectory' value='" + AppContext.BaseDirectory + "'");
+			for (int i = 0; i < replacements.Length; i += 2)
+			{
+				text = text.Replace(replacements[i], replacements[i + 1]);
+			}
+			return WriteTemp(sample, text);
 		}
 
 		public static string WriteTemp(string name, string text)
