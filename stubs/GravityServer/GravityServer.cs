@@ -71,7 +71,7 @@ namespace GravityStandIn
 					new Thread(() => Serve(client)) { IsBackground = true }.Start();
 				}
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
 				// stopped
 			}
@@ -97,7 +97,7 @@ namespace GravityStandIn
 						}
 					}
 				}
-				catch (SocketException)
+				catch (Exception)
 				{
 					// the client went away
 				}

@@ -6,21 +6,16 @@ namespace RecordLinkingFramework.Tests
 {
 	public class CommandTests
 	{
-		private static int Score(string output, string pair)
-		{
-			return int.Parse(Regex.Match(output, Regex.Escape(pair) + " = (-?\\d+)").Groups[1].Value);
-		}
-
 		[Fact]
 		public void ComparePersonScoresTheFirstPersonAgainstTheOthers()
 		{
 			string output;
 			Assert.Equal(0, Samples.Run(out output, "ComparePerson", "config=" + Samples.MemoryConfig() + ";people=1:1+1:2+5:2", "Warning"));
-			Assert.True(Score(output, "John Henry Smith (1:1) John H Smith (1:2)") > 300);
-			Assert.Equal(0, Score(output, "John Henry Smith (1:1) Robert Taylor (5:2)"));
+			Assert.True(Samples.Score(output, "John Henry Smith (1:1) John H Smith (1:2)") > 300);
+			Assert.Equal(0, Samples.Score(output, "John Henry Smith (1:1) Robert Taylor (5:2)"));
 
 			Assert.Equal(0, Samples.Run(out output, "ComparePerson", "config=" + Samples.MemoryConfig() + ";people=" + Samples.Path("people.txt"), "Warning"));
-			Assert.True(Score(output, "William Smith (3:1) Bill Smith (3:2)") > 300);
+			Assert.True(Samples.Score(output, "William Smith (3:1) Bill Smith (3:2)") > 300);
 
 			Samples.Run(out output, "ComparePerson", "config=" + Samples.MemoryConfig() + ";people=99:1+1:1", "Warning");
 			Assert.Contains("99:1 was not found or contains no information.", output);
@@ -62,7 +57,7 @@ namespace RecordLinkingFramework.Tests
 		{
 			string output;
 			Assert.Equal(0, Samples.Run(out output, "ComparePerson", "config=" + Samples.MemoryConfig(engine) + ";people=2:1+2:2+6:2", "Warning"));
-			Assert.True(Score(output, "Mary Ann Jones (2:1) Mary Ann Jonse (2:2)") > Score(output, "Mary Ann Jones (2:1) Emma Taylor (6:2)"));
+			Assert.True(Samples.Score(output, "Mary Ann Jones (2:1) Mary Ann Jonse (2:2)") > Samples.Score(output, "Mary Ann Jones (2:1) Emma Taylor (6:2)"));
 		}
 
 		[Fact]

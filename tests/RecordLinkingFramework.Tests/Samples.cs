@@ -62,6 +62,12 @@ namespace RecordLinkingFramework.Tests
 			}
 		}
 
+		// The score that ComparePerson printed for a pair.
+		public static int Score(string output, string pair)
+		{
+			return int.Parse(System.Text.RegularExpressions.Regex.Match(output, System.Text.RegularExpressions.Regex.Escape(pair) + " = (-?\\d+)").Groups[1].Value);
+		}
+
 		private static string FindSamples()
 		{
 			for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
