@@ -14,30 +14,15 @@ using System.Xml;
 
 namespace DocStoreStandIn
 {
-	public class DocStoreServer : IDisposable
+	public class DocStoreServer : StandIn.LoopbackServer
 	{
 		private readonly XmlElement owt;
 		private readonly XmlElement memberTrees;
-		private TcpListener listener;
 
 		public DocStoreServer(string owtFile, string memberTreeFile)
 		{
 			owt = Load(owtFile);
 			memberTrees = Load(memberTreeFile);
-		}
-
-		// Starts listening on 127.0.0.1 (port 0: a free port) and returns the port.
-		public int Start(int port)
-		{
-			listener = new TcpListener(IPAddress.Loopback, port);
-			listener.Start();
-			new Thread(Accept) { IsBackground = true }.Start();
-			return ((IPEndPoint) listener.LocalEndpoint).Port;
-		}
-
-		public void Dispose()
-		{
-			listener.Stop();
 		}
 
 		public static void Main(string[] args)
@@ -55,56 +40,32 @@ namespace DocStoreStandIn
 			return doc.DocumentElement;
 		}
 
-		private void Accept()
+		protected override void Serve(TcpClient client)
 		{
-			try
+			NetworkStream stream = client.GetStream();
+			StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+			string requestLine = reader.ReadLine() ?? "";
+			string line;
+			while (!string.IsNullOrEmpty(line = reader.ReadLine()))
 			{
-				while (true)
-				{
-					TcpClient client = listener.AcceptTcpClient();
-					new Thread(() => Serve(client)) { IsBackground = true }.Start();
-				}
+				// headers are not needed
 			}
-			catch (Exception)
+			string[] parts = requestLine.Split(' ');
+			string status = "200 OK";
+			string body;
+			if (parts.Length < 2 || parts[0] != "GET")
 			{
-				// stopped
+				status = "400 Bad Request";
+				body = "<messages><exception message='Only GET is served' /></messages>";
 			}
-		}
-
-		private void Serve(TcpClient client)
-		{
-			using (client)
-			try
+			else
 			{
-				NetworkStream stream = client.GetStream();
-				StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-				string requestLine = reader.ReadLine() ?? "";
-				string line;
-				while (!string.IsNullOrEmpty(line = reader.ReadLine()))
-				{
-					// headers are not needed
-				}
-				string[] parts = requestLine.Split(' ');
-				string status = "200 OK";
-				string body;
-				if (parts.Length < 2 || parts[0] != "GET")
-				{
-					status = "400 Bad Request";
-					body = "<messages><exception message='Only GET is served' /></messages>";
-				}
-				else
-				{
-					body = Answer(Query(parts[1]));
-				}
-				byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
-				byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Type: text/xml\r\nContent-Length: " + bodyBytes.Length + "\r\n\r\n");
-				stream.Write(head, 0, head.Length);
-				stream.Write(bodyBytes, 0, bodyBytes.Length);
+				body = Answer(Query(parts[1]));
 			}
-			catch (Exception)
-			{
-				// the client went away
-			}
+			byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
+			byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Type: text/xml\r\nContent-Length: " + bodyBytes.Length + "\r\n\r\n");
+			stream.Write(head, 0, head.Length);
+			stream.Write(bodyBytes, 0, bodyBytes.Length);
 		}
 
 		private static Dictionary<string, string> Query(string target)

@@ -17,11 +17,10 @@ using System.Xml;
 
 namespace GravityStandIn
 {
-	public class GravityServer : IDisposable
+	public class GravityServer : StandIn.LoopbackServer
 	{
 		private readonly List<XmlElement> documents = new List<XmlElement>();
 		private readonly string farm;
-		private TcpListener listener;
 
 		public GravityServer(string documentsFile, string farm)
 		{
@@ -34,23 +33,6 @@ namespace GravityStandIn
 			this.farm = farm;
 		}
 
-		public int Port { get; private set; }
-
-		// Starts listening on 127.0.0.1 (port 0: a free port) and returns the port.
-		public int Start(int port)
-		{
-			listener = new TcpListener(IPAddress.Loopback, port);
-			listener.Start();
-			Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-			new Thread(Accept) { IsBackground = true }.Start();
-			return Port;
-		}
-
-		public void Dispose()
-		{
-			listener.Stop();
-		}
-
 		public static void Main(string[] args)
 		{
 			int port = args.Length > 0 ? int.Parse(args[0]) : 50000;
@@ -61,45 +43,20 @@ namespace GravityStandIn
 			Thread.Sleep(Timeout.Infinite);
 		}
 
-		private void Accept()
+		protected override void Serve(TcpClient client)
 		{
-			try
+			Socket socket = client.Client;
+			byte[] end = Encoding.ASCII.GetBytes("</package>");
+			List<byte> request = new List<byte>();
+			byte[] buffer = new byte[1];
+			while (socket.Receive(buffer) == 1)
 			{
-				while (true)
+				request.Add(buffer[0]);
+				if (request.Count > end.Length && EndsWith(request, end))
 				{
-					Socket client = listener.AcceptSocket();
-					new Thread(() => Serve(client)) { IsBackground = true }.Start();
-				}
-			}
-			catch (Exception)
-			{
-				// stopped
-			}
-		}
-
-		private void Serve(Socket client)
-		{
-			using (client)
-			{
-				byte[] end = Encoding.ASCII.GetBytes("</package>");
-				List<byte> request = new List<byte>();
-				byte[] buffer = new byte[1];
-				try
-				{
-					while (client.Receive(buffer) == 1)
-					{
-						request.Add(buffer[0]);
-						if (request.Count > end.Length && EndsWith(request, end))
-						{
-							string text = Encoding.UTF8.GetString(request.ToArray()).TrimStart();
-							request.Clear();
-							client.Send(Encoding.UTF8.GetBytes("<package><response>" + Answer(text) + "</response></package>"));
-						}
-					}
-				}
-				catch (Exception)
-				{
-					// the client went away
+					string text = Encoding.UTF8.GetString(request.ToArray()).TrimStart();
+					request.Clear();
+					socket.Send(Encoding.UTF8.GetBytes("<package><response>" + Answer(text) + "</response></package>"));
 				}
 			}
 		}
