@@ -70,7 +70,7 @@ namespace RecordLinkingFramework
 		private Normalizer normalizer;
 		private GravityConnector gravityConnector;
 
-		private static ICachingProvider _cachingProvider = null;
+		internal static ICachingProvider _cachingProvider = null;
 
 		/// <summary>
 		/// Initializes an Instance of the components

@@ -78,7 +78,7 @@ namespace RecordLinkingFramework.Tests
 		{
 			string output;
 			Assert.Equal(0, Samples.Run(out output, "GetPartition", "config=" + Samples.MemoryConfig() + ";people=1:1", "Warning"));
-			Assert.Matches("1:2 950\\s+5:2 350\\s+3:1 320", output);
+			Assert.Matches("1:2 950\\s+7:2 600\\s+5:2 350\\s+3:1 320", output);
 		}
 
 		[Fact]

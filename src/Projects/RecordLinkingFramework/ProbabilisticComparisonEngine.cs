@@ -43,7 +43,7 @@ namespace RecordLinkingFramework
         /// <param name="configElement"></param>
         /// <param name="componentManager"></param>
         public ProbabilisticComparisonEngine(XmlElement configElement, ComponentManager componentManager)
-            : this(configElement, componentManager, null)
+            : this(configElement, componentManager, ComponentManager._cachingProvider)
         {
         }
 

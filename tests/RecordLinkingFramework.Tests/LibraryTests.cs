@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using RecordLinkingFramework.Cache;
+using SharedUtility;
+using Xunit;
+
+namespace RecordLinkingFramework.Tests
+{
+	public class LibraryTests
+	{
+		private const string FamiliesXml = "<table>"
+			+ "<person id='1:3'><name q='1' g='Ann' s='Lee' /><parent f='10:3' /></person>"
+			+ "<person id='2:3'><name q='1' g='Ann' s='Lee' /><parent f='10:3' m='11:3' /></person>"
+			+ "<person id='3:3'><name q='1' g='Thomas' s='Lee' /><parent f='10:3' m='11:3' /></person>"
+			+ "<person id='4:3'><name q='1' g='Thomas' s='Lee' /><parent f='10:3' m='11:3' /></person>"
+			+ "<person id='5:3'><name q='1' g='Susan' s='Lee' /></person>"
+			+ "<person id='6:3'><name q='1' g='Susan' s='Lee' /><parent f='10:3' m='11:3' /></person>"
+			+ "<person id='10:3'><name q='1' g='Robert' s='Lee' /><marriage f='10:3' m='11:3' /></person>"
+			+ "<person id='11:3'><name q='1' g='Mary' s='Day' /><marriage f='10:3' m='11:3' /></person>"
+			+ "<family q='1' f='10:3'><child q='1' c='1:3' /></family>"
+			+ "<family q='1' f='10:3' m='11:3'><child q='1' c='2:3' /><child q='1' c='3:3' /><child q='1' c='4:3' /><child q='1' c='6:3' /></family>"
+			+ "</table>";
+
+		private static ComponentManager Load(string config)
+		{
+			using (StreamReader reader = new StreamReader(config))
+			{
+				return new ComponentManager(reader);
+			}
+		}
+
+		private static ConsolidationTable LoadTable(ComponentManager componentManager, string xml)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			return new ConsolidationTable(doc.DocumentElement, componentManager);
+		}
+
+		private static Person Get(ConsolidationTable table, string id)
+		{
+			return table.GetPerson(new SourceRecord(id));
+		}
+
+		private static FamilyRelation Family(ConsolidationTable table)
+		{
+			return table.GetFamily(new FamilyId(new SourceRecord("10:3"), new SourceRecord("11:3")));
+		}
+
+		[Fact]
+		public void RecordLinkPersonReturnsTheMatchesAboveTheThresholdAndOnePerDatabaseWhenAsked()
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = new ConsolidationTable(componentManager);
+				List<string> matches = new List<string>();
+				foreach (ConsolidationInfo info in componentManager.RecordLinker.RecordLinkPerson(Get(table, "1:1"), table, null, 10, false))
+				{
+					matches.Add(info.CombinePerson.Source.ToString());
+				}
+				Assert.Equal(new[] { "1:2", "7:2" }, matches);
+
+				ICollection<ConsolidationInfo> best = componentManager.RecordLinker.RecordLinkPerson(Get(table, "1:1"), table, null, 10, true);
+				Assert.Equal("1:2", Assert.Single(best).CombinePerson.Source.ToString());
+			}
+		}
+
+		[Fact]
+		public void EnhancePedigreeConsolidatesTheDuplicatesIntoComposites()
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = new ConsolidationTable(componentManager);
+				Person william = Get(table, "3:1");
+				componentManager.RecordLinker.EnhancePedigree(william, 1, table, null);
+
+				string written = table.ToString();
+				Assert.StartsWith("<consolidationTable><composite id='3:1' sources='3:2-683' />", written);
+				Assert.Contains("<composite id='1:1' sources='1:2-", written);
+				Assert.Contains("<composite id='2:1' sources='2:2-", written);
+				Assert.Contains("<composite id='4:1' sources='4:2-", written);
+
+				Person john = Get(table, "1:2");
+				Assert.Equal("1:1", john.Source.ToString());
+				Assert.True(table.IsConsolidated(new SourceRecord("1:2")));
+				Assert.Same(john, table.GetConsolidationInfo(new SourceRecord("1:2")).CompositePerson);
+				Assert.Equal("1:2", Assert.Single(table.GetSources(john)).CombinePerson.Source.ToString());
+
+				FamilyRelation marriage = (FamilyRelation) Assert.Single(john.Marriages);
+				Assert.Equal("1:1-2:1", marriage.ToString());
+				Assert.Equal(new[] { "3:1", "4:1", "5:1" }, Array.ConvertAll(marriage.Children.ToChildRelationArray(), child => child.ToString()));
+			}
+		}
+
+		[Theory]
+		[InlineData("ProbabilisticComparisonEngine")]
+		[InlineData("SimpleComparisonEngine")]
+		public void SameParentsKeepOnlyTheCompositeAsTheirChild(string engine)
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig(engine)))
+			{
+				ConsolidationTable table = LoadTable(componentManager, FamiliesXml);
+				Assert.Equal(8, table.PersonCacheCount);
+				Person thomas = Get(table, "4:3");
+				table.Consolidate(Get(table, "3:3"), thomas, 900);
+
+				Assert.NotNull(Family(table).FindChild(new SourceRecord("3:3")));
+				Assert.Null(Family(table).FindChild(new SourceRecord("4:3")));
+				Assert.Equal(0, thomas.Parents.Count);
+			}
+		}
+
+		[Theory]
+		[InlineData("ProbabilisticComparisonEngine")]
+		[InlineData("SimpleComparisonEngine")]
+		public void ParentsMissingFromTheCompositeAreGivenToIt(string engine)
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig(engine)))
+			{
+				ConsolidationTable table = LoadTable(componentManager, FamiliesXml);
+				Person susan = Get(table, "5:3");
+				Person other = Get(table, "6:3");
+				table.Consolidate(susan, other, 900);
+
+				Assert.Same(Family(table), Assert.Single(susan.Parents));
+				Assert.Equal(0, other.Parents.Count);
+				Assert.NotNull(Family(table).FindChild(new SourceRecord("5:3")));
+				Assert.Null(Family(table).FindChild(new SourceRecord("6:3")));
+			}
+		}
+
+		[Theory]
+		[InlineData("ProbabilisticComparisonEngine")]
+		[InlineData("SimpleComparisonEngine")]
+		public void AParentOnlyFamilyIsReplacedByTheFullFamily(string engine)
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig(engine)))
+			{
+				ConsolidationTable table = LoadTable(componentManager, FamiliesXml);
+				Person ann = Get(table, "1:3");
+				Person other = Get(table, "2:3");
+				table.Consolidate(ann, other, 900);
+
+				Assert.Same(Family(table), Assert.Single(ann.Parents));
+				Assert.NotNull(Family(table).FindChild(new SourceRecord("1:3")));
+				Assert.Null(Family(table).FindChild(new SourceRecord("2:3")));
+				Assert.Equal(0, other.Parents.Count);
+			}
+		}
+
+		[Fact]
+		public void SimpleCleanerDropsWhatIsRankedBelowItsWindowAndNullCleanerNothing()
+		{
+			// Fourteen sources rank an attribute or relation above the cleaner's minimum (600), one source far below it.
+			string sources = string.Concat(Enumerable.Range(1, 14).Select(id => "<source id='" + id + ":9' />"));
+			string xml = "<table>"
+				+ "<person id='30:3'><name q='1' g='Ann' s='Lee'>" + sources + "</name><name q='1' g='Mary' s='Fox' />"
+				+ "<marriage f='31:3' m='30:3' /><marriage f='32:3' m='30:3' /></person>"
+				+ "<person id='31:3'><name q='1' g='Robert' s='Lee' /><marriage f='31:3' m='30:3' /></person>"
+				+ "<person id='32:3'><name q='1' g='Thomas' s='Cox' /><marriage f='32:3' m='30:3' /></person>"
+				+ "<person id='33:3'><name q='1' g='Susan' s='Lee' /><parent f='31:3' m='30:3' /></person>"
+				+ "<person id='34:3'><name q='1' g='James' s='Lee' /><parent f='31:3' m='30:3' /></person>"
+				+ "<family q='1' f='31:3' m='30:3'>" + sources + "<child q='1' c='33:3'>" + sources + "</child><child q='1' c='34:3' /></family>"
+				+ "<family q='1' f='32:3' m='30:3' />"
+				+ "</table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Person ann = Get(table, "30:3");
+				componentManager.Cleaner.CleanPerson(ann, table);
+
+				Assert.Equal("Ann Lee", Assert.Single(ann.Attributes.GetAttributeList(AttributeType.Name)).ToString());
+				FamilyRelation marriage = (FamilyRelation) Assert.Single(ann.Marriages);
+				Assert.Equal("31:3-30:3", marriage.ToString());
+				Assert.Equal(0, Get(table, "32:3").Marriages.Count);
+				Assert.Equal("33:3", Assert.Single(marriage.Children).ToString());
+				Assert.Equal(0, Get(table, "34:3").Parents.Count);
+			}
+			using (ComponentManager componentManager = Load(Samples.Config("memory.xml", "class='SimpleCleaner'", "class='NullCleaner'")))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Person ann = Get(table, "30:3");
+				componentManager.Cleaner.CleanPerson(ann, table);
+
+				Assert.Equal(2, ann.Attributes.GetAttributeList(AttributeType.Name).Count);
+				Assert.Equal(2, ann.Marriages.Count);
+			}
+		}
+
+		[Fact]
+		public void WeightsCacheIsFilledByComparisonsThatScoreAsWithoutIt()
+		{
+			int uncached;
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = new ConsolidationTable(componentManager);
+				uncached = componentManager.ComparisonEngine.ComparePeople(table, Get(table, "2:1"), Get(table, "2:2"));
+			}
+			WeightsCachingProvider cache = new WeightsCachingProvider();
+			using (StreamReader reader = new StreamReader(Samples.MemoryConfig()))
+			using (ComponentManager componentManager = new ComponentManager(cache, reader))
+			{
+				ConsolidationTable table = new ConsolidationTable(componentManager);
+				Assert.Equal(uncached, componentManager.ComparisonEngine.ComparePeople(table, Get(table, "2:1"), Get(table, "2:2")));
+				Assert.True(cache.Contains("Winkler_jones_jonse"));
+			}
+			Assert.False(cache.IsAlive);
+		}
+
+		[Fact]
+		public void ZippedTextUnzipsToTheSameAndOtherDataIsLeftAsItIs()
+		{
+			byte[] text = IOUtil.StringToBytes("<person id='1:1'><name g='John' s='Smith' /></person>");
+			byte[] zipped = IOUtil.ZipEncodedText(text, 6);
+			Assert.Equal(new byte[] { 0x1f, 0x8b }, new[] { zipped[0], zipped[1] });
+			Assert.Equal(text, IOUtil.UnzipEncodedText(zipped, 6));
+			Assert.Equal(text, IOUtil.UnzipEncodedText(text, 6));
+			Assert.Same(text, IOUtil.ZipEncodedText(text, 0));
+		}
+	}
+}
