@@ -4,9 +4,7 @@
 // as sp_executesql) answered with the rows of that table for that pid, one varbinary(max) column xml. Anything
 // else is answered with an error. The tables are read from a data file.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -28,7 +28,6 @@ namespace RecordLinkingFramework
 			}
 			catch(Exception e)
 			{
-				Console.Out.Flush();
 				Console.Error.WriteLine(e is System.Reflection.TargetInvocationException ? e.InnerException.Message : e.Message);
 				return 1;
 			}
