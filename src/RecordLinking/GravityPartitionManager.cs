@@ -127,6 +127,7 @@ namespace RecordLinkingFramework
             this.executeQueryStatisticCount++;
             DateTime executeQueryTime = DateTime.Now;
             XmlElement responseElement = componentManager.GravityConnector.MakeRequest(gravityMessage, PoolTypes.Collator);
+            HandleGravityErrors(responseElement, query);
             this.executeQueryStatisticTime += DateTime.Now.Subtract(executeQueryTime);
         
             DateTime parseResponseTime = DateTime.Now;

@@ -31,6 +31,10 @@ namespace RecordLinkingFramework.Tests
 			Assert.Equal(1, Samples.Run(out output, "ComparePerson", "config=" + Samples.MemoryConfig(), "Warning"));
 			Assert.Contains("Missing required configuration parameter: people", output);
 
+			// A component's bad option is reported with its own message, not the reflection's wrapping.
+			Assert.Equal(1, Samples.Run(out output, "ComparePerson", "config=" + Samples.Config("memory.xml", "value='600'", "value='six hundred'") + ";people=1:1+1:2", "Warning"));
+			Assert.Contains("'six hundred' was not in a correct format", output);
+
 			Assert.Equal(1, Samples.Run(out output, "Compare", "people=1:1"));
 			Assert.Contains("Usage:", output);
 		}

@@ -49,7 +49,7 @@ namespace RecordLinkingFramework.Tests
 			string output;
 			Assert.Equal(0, Samples.Run(out output, "GetPerson", "config=" + Config("membertree.xml") + ";people=1:1030:55;sources=true", "Warning"));
 			Assert.Contains("<source id='5001:900' />", output);
-			Assert.Contains("<date q='145' t='b' v='14 Jun 1801' n='1801-06-14' />", output);
+			Assert.Matches("<date q='145' t='b' v='14 Jun 1801' n='1801-06-14'>\\s*<source id='77:1030' />", output);
 			Assert.Contains("<date q='145' t='m' v='22 Nov 1822' n='1822-11-22' />", output);
 			Assert.Contains("<child q='145' c='3:1030:55' />", output);
 

@@ -94,6 +94,45 @@ namespace RecordLinkingFramework.Tests
 			}
 		}
 
+		[Fact]
+		public void ConsolidatePedigreeWalksTheParentsWhileTheirChildrenAreMerged()
+		{
+			// The same Brown family in two trees; the fathers are already consolidated.
+			string xml = "<table>"
+				+ "<person id='11:1'><name q='1' g='Robert' s='Brown' /><date q='1' t='b' n='1820-02-02' /><marriage f='11:1' m='12:1' /></person>"
+				+ "<person id='12:1'><name q='1' g='Mary' s='Miller' /><date q='1' t='b' n='1822-03-03' /><marriage f='11:1' m='12:1' /></person>"
+				+ "<person id='13:1'><name q='1' g='Thomas' s='Brown' /><date q='1' t='b' n='1845-04-04' /><parent f='11:1' m='12:1' /></person>"
+				+ "<person id='11:2'><name q='1' g='Robert' s='Brown' /><date q='1' t='b' n='1820-02-02' /><marriage f='11:2' m='12:2' /></person>"
+				+ "<person id='12:2'><name q='1' g='Mary' s='Miller' /><date q='1' t='b' n='1822-03-03' /><marriage f='11:2' m='12:2' /></person>"
+				+ "<person id='13:2'><name q='1' g='Thomas' s='Brown' /><date q='1' t='b' n='1845-04-04' /><parent f='11:2' m='12:2' /></person>"
+				+ "<family q='1' f='11:1' m='12:1'><child q='1' c='13:1' /></family>"
+				+ "<family q='1' f='11:2' m='12:2'><child q='1' c='13:2' /></family>"
+				+ "</table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				table.Consolidate(Get(table, "11:1"), Get(table, "11:2"), 900);
+				componentManager.RecordLinker.ConsolidatePedigree(Get(table, "13:1"), 1, table);
+
+				Assert.Equal("13:1", Get(table, "13:2").Source.ToString());
+				Assert.Equal("12:1", Get(table, "12:2").Source.ToString());
+			}
+		}
+
+		[Fact]
+		public void AManAndAWomanOfTheSameNameAndDatesDoNotMatch()
+		{
+			string xml = "<table>"
+				+ "<person id='21:1'><name q='1' g='Marion' s='Wright' /><gender q='1' g='m' /><date q='1' t='b' n='1860-05-05' /></person>"
+				+ "<person id='21:2'><name q='1' g='Marion' s='Wright' /><gender q='1' g='f' /><date q='1' t='b' n='1860-05-05' /></person>"
+				+ "</table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Assert.True(componentManager.ComparisonEngine.ComparePeople(table, Get(table, "21:1"), Get(table, "21:2")) <= componentManager.RecordLinker.ComparisonScoreThreshold);
+			}
+		}
+
 		[Theory]
 		[InlineData("ProbabilisticComparisonEngine")]
 		[InlineData("SimpleComparisonEngine")]

@@ -289,6 +289,7 @@ namespace RecordLinkingFramework
             if (dateValue != null)
             {
                 EventDate eventDate = new EventDate(componentManager, eventType, dateValue);
+                eventDate.Sources.AddRange(sourceRecords);
                 AddAttribute(assertionElement, attributes, eventDate, person);
             }
         }
@@ -299,6 +300,7 @@ namespace RecordLinkingFramework
             if (placeValue != null && placeValue.Length > 0)
             {
                 EventPlace eventPlace = new EventPlace(componentManager, eventType, placeValue);
+                eventPlace.Sources.AddRange(sourceRecords);
                 AddAttribute(assertionElement, attributes, eventPlace, person);
             }
         }

@@ -156,7 +156,7 @@ namespace RecordLinkingFramework
 			if (person != null)
 			{
 				ICollection<Attribute> genderAttributeCollection = person.Attributes.GetAttributeList(AttributeType.Gender);
-				if (genderAttributeCollection.Count == 1 && person.Gender != Gender.Unknown)
+				if (genderAttributeCollection.Count == 1)
 				{
 					foreach (GenderAttribute genderAttribute in genderAttributeCollection)
 					{

@@ -28,7 +28,7 @@ namespace RecordLinkingFramework
 			}
 			catch(Exception e)
 			{
-				Console.Error.WriteLine(e is System.Reflection.TargetInvocationException ? e.InnerException.Message : e.Message);
+				Console.Error.WriteLine(e.GetBaseException().Message);
 				return 1;
 			}
 		}

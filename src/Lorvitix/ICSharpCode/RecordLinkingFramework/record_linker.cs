@@ -119,7 +119,7 @@ namespace RecordLinkingFramework
 			ConsolidateParents(person, consolidationTable);
 			if(depth != 0)
 			{
-				foreach(FamilyRelation parent in person.Parents)
+				foreach(FamilyRelation parent in person.Parents.ToFamilyRelationArray())
 				{
 					if(parent.FamilyId.Father != null)
 					{
