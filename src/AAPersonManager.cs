@@ -145,7 +145,7 @@ namespace RecordLinkingFramework
         {
           while (reader.Read())
           {
-            sources = Encoding.UTF8.GetString((byte[])reader["xml"]);
+            sources += Encoding.UTF8.GetString((byte[])reader["xml"]);
           }
         }
       }

@@ -46,7 +46,7 @@ namespace RecordLinkingFramework
 
     public void Dispose()
     {
-      foreach (PersonManager manager in managerTable.Values)
+      foreach (PersonManager manager in managerList)
       {
         manager.Dispose();
       }

@@ -246,7 +246,7 @@ namespace RecordLinkingFramework{
                 family.MarriageAttributes.Add(attribute);
 								person.Marriages.Add(family);
             }
-            else
+            else if (attribute != null)
             {
                 person.Attributes.Add(attribute);
             }

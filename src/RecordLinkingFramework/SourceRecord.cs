@@ -197,7 +197,7 @@ namespace RecordLinkingFramework
 			int compareVal = this.DbId - otherRecord.DbId;
 			if (compareVal == 0)
 			{
-				compareVal = (int) (Pid - otherRecord.Pid);
+				compareVal = Pid.CompareTo(otherRecord.Pid);
 				
 				if (compareVal == 0)
 					return GroupId - otherRecord.GroupId;

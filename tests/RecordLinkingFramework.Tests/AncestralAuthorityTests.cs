@@ -42,6 +42,7 @@ namespace RecordLinkingFramework.Tests
 			Assert.Equal(0, Samples.Run(out output, "GetPerson", "config=" + config + ";people=503:5;sources=true", "Warning"));
 			Assert.Contains("<name q='145' g='Alma' s='Snow'>", output);
 			Assert.Contains("<source id='7101:911' />", output);
+			Assert.Contains("<source id='7103:911' />", output);
 			Assert.Contains("<source id='7201:912' />", output);
 			Assert.Contains("<parent f='501:5' m='502:5' />", output);
 

@@ -123,14 +123,13 @@ namespace RecordLinkingFramework.Tests
 			string outFile = Samples.WriteTemp("family.xml", "");
 			string output;
 			Assert.Equal(0, Samples.Run(out output, "ConvertGedcom", "config=" + Samples.MemoryConfig() + ";source=" + Samples.Path("family.ged") + ";output=" + outFile, "Warning"));
-			// ConvertGedcom flushes its output file and leaves it to the end of the process to close.
-			System.GC.Collect();
-			System.GC.WaitForPendingFinalizers();
 			string written = File.ReadAllText(outFile);
 			Assert.Contains("<name q='145' g='John Henry' s='Smith' />", written);
 			Assert.Contains("<date q='145' t='b' n='1850-01-12' />", written);
 			Assert.Contains("<family q='145' f='1:0' m='2:0'>", written);
 			Assert.Contains("<child q='145' c='3:0' />", written);
+			Assert.Contains("<date q='111' t='d' n='1921-10' />", written);
+			Assert.Contains("<date q='78' t='d' n='1940' />", written);
 
 			Assert.Equal(0, Samples.Run(out output, "ConvertGedcom", "config=" + Samples.MemoryConfig() + ";source=" + Samples.Path("family.ged"), "Warning"));
 			Assert.Contains("<parent f='1:0' m='2:0' />", output);

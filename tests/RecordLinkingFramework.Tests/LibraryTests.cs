@@ -151,6 +151,25 @@ namespace RecordLinkingFramework.Tests
 			}
 		}
 
+		[Fact]
+		public void AWrittenCacheLoadsBackWithItsPeopleAndFamilies()
+		{
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = LoadTable(componentManager, FamiliesXml);
+				table.Consolidate(Get(table, "3:3"), Get(table, "4:3"), 900);
+				StringWriter written = new StringWriter();
+				XmlTextWriter writer = new XmlTextWriter(written);
+				table.WriteCache(writer);
+				writer.Flush();
+
+				ConsolidationTable loaded = LoadTable(componentManager, written.ToString());
+				Assert.Equal(7, loaded.PersonCacheCount);
+				Assert.Same(Family(loaded), Assert.Single(Get(loaded, "3:3").Parents));
+				Assert.Null(Family(loaded).FindChild(new SourceRecord("4:3")));
+			}
+		}
+
 		[Theory]
 		[InlineData("ProbabilisticComparisonEngine")]
 		[InlineData("SimpleComparisonEngine")]
@@ -257,6 +276,10 @@ namespace RecordLinkingFramework.Tests
 			Assert.Equal(text, IOUtil.UnzipEncodedText(zipped, 6));
 			Assert.Equal(text, IOUtil.UnzipEncodedText(text, 6));
 			Assert.Same(text, IOUtil.ZipEncodedText(text, 0));
+			// Cut short before its checksum (42893 bytes of text): the four whole chunks read before the failing read, each once.
+			byte[] longText = IOUtil.StringToBytes(string.Concat(Enumerable.Range(1, 2000).Select(id => "<source id='" + id + ":9' />")));
+			byte[] zippedLong = IOUtil.ZipEncodedText(longText, 6);
+			Assert.Equal(longText.Take(40960), IOUtil.UnzipEncodedText(zippedLong.Take(zippedLong.Length - 8).ToArray(), 6));
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace SharedUtility
 			for (int i=0; i<length && i<30; i++)
 			{
 				// If the byte is not Latin or csv, then increment our binary char count,
-				if (content[i] > 128 || content[i]==0)
+				if (content[i] > 127 || content[i]==0)
 					binCharCount++;
 			}
 			// if we have 5 binary characters, we have a bin file
@@ -82,6 +82,7 @@ namespace SharedUtility
 				while( (bytesRead = stream.Read(tempBuffer, 0, tempBuffer.Length)) != 0)
 				{
 					ms.Write(tempBuffer, 0, bytesRead);
+					bytesRead = 0;
 					if (ms.Position > 104857600)
 						break;
 				}
@@ -89,7 +90,7 @@ namespace SharedUtility
 			catch (Exception )
 			{
 				// we could get a IOException, ArgumentOutOfRangeException, or a SharpZip.ZipException (SharpZip bug as of 0.81)
-				// just write out what we have
+				// just write out what we have (a chunk already written is not written again)
 				ms.Write(tempBuffer, 0, bytesRead);
 			}
 

@@ -275,6 +275,8 @@ namespace SharedUtility
         retNode = FindEndNode(fieldText, parentNode, endNode);
         if (retNode == null)
         {
+          while (parentNode.NextSibling == null && parentNode.ParentNode != null)
+            parentNode = parentNode.ParentNode;
           parentNode = parentNode.NextSibling;
           if (parentNode == null)
             break;

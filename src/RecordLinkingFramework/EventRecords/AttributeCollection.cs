@@ -35,7 +35,7 @@ namespace RecordLinkingFramework
         /// <param name="sourceElement">The XmlElement to read from.</param>
         public AttributeCollection(ComponentManager componentManager, XmlElement sourceElement)
         {
-            foreach (XmlElement el in sourceElement.ChildNodes)
+            foreach (XmlElement el in sourceElement.SelectNodes("*"))
             {
                 switch (el.Name)
                 {

@@ -35,6 +35,7 @@ namespace RecordLinkingFramework
     private readonly Dictionary<SourceRecord, Person> personCache = new Dictionary<SourceRecord, Person>();
     private Dictionary<FamilyId, FamilyRelation> familyCache = new Dictionary<FamilyId, FamilyRelation>();
     private TimeSpan totalGetPersonTime = TimeSpan.Zero;
+    private int timedPersonCount = 0;
 
     public ConsolidationTable(ComponentManager componentManager)
     {
@@ -101,6 +102,17 @@ namespace RecordLinkingFramework
     {
       writer.WriteStartElement("consolidationTable");
 
+      foreach (FamilyRelation family in familyCache.Values)
+      {
+        family.Write(writer, true);
+      }
+
+      foreach (KeyValuePair<SourceRecord, Person> entry in personCache)
+      {
+        if (entry.Key == entry.Value.Source)
+          entry.Value.Write(writer, true);
+      }
+
       foreach (KeyValuePair<Person, UniqueList<ConsolidationInfo>> entry in compositeTable)
       {
         writer.WriteStartElement("composite");
@@ -121,9 +133,9 @@ namespace RecordLinkingFramework
     {
       get
       {
-        if (personCache.Count > 0)
+        if (timedPersonCount > 0)
         {
-          return (int)(totalGetPersonTime.TotalMilliseconds / personCache.Count);
+          return (int)(totalGetPersonTime.TotalMilliseconds / timedPersonCount);
         }
 
         return 0;
@@ -161,6 +173,7 @@ namespace RecordLinkingFramework
           if (person != null)
           {
             totalGetPersonTime += System.DateTime.Now.Subtract(startTime);
+            timedPersonCount++;
             AddPerson(person);
           }
         }

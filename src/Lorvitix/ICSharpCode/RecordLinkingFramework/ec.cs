@@ -65,7 +65,7 @@ namespace RecordLinkingFramework
 			string response = null;
 			string scriptRequestString = string.Format("GET {0} HTTP/1.0\r\nAccept: text/xml\r\nUser-Agent: TaldaTor/2.0\r\nHost: {1}\r\n\r\n", url, this.serverName);
 			byte[] responseBuffer = Encoding.UTF8.GetBytes(scriptRequestString);
-			using(Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+			using(Socket socket = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
 			{
 				try
 				{
@@ -108,10 +108,12 @@ namespace RecordLinkingFramework
 		{
 			StringBuilder response = new StringBuilder();
 			byte[] receiveBuffer = new byte[10 * 1024];
+			char[] receiveChars = new char[receiveBuffer.Length];
+			Decoder decoder = Encoding.UTF8.GetDecoder();
 			int receiveLength;
 			while((receiveLength = socket.Receive(receiveBuffer)) != 0)
 			{
-				response.Append(Encoding.UTF8.GetString(receiveBuffer, 0, receiveLength));
+				response.Append(receiveChars, 0, decoder.GetChars(receiveBuffer, 0, receiveLength, receiveChars, 0));
 				if(EndFound(response.ToString())) break;
 				if(response.Length > 1240000) return null;
 			}

@@ -78,7 +78,7 @@ namespace RecordLinkingFramework
 				TestInfo ti = new TestInfo(testElement, consolidationTable, componentManager);
 				if(ti.Valid) 
                     testInfos.AddLast(ti);
-                if (testInfos.Count % 50 == 0)
+                if (ti.Valid && testInfos.Count % 50 == 0)
                     Console.WriteLine(ProjectStrings.TestsExecuted, testInfos.Count, consolidationTable.PersonTimeAverage);
 			}
 			if(threshold != Int32.MinValue)

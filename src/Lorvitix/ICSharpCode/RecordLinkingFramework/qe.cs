@@ -16,7 +16,7 @@ namespace RecordLinkingFramework
 			if(File.Exists(peopleString))
 			{
 				FileStream stream = File.OpenRead(peopleString);
-				StreamReader reader = new StreamReader(stream);
+				using StreamReader reader = new StreamReader(stream);
 				string line;
 				while((line = reader.ReadLine()) != null)
 				{

@@ -40,6 +40,8 @@ namespace RecordLinkingFramework
 			}
 			xmlWriter.WriteEndElement();
 			textWriter.Flush();
+			if(textWriter != Console.Out)
+				textWriter.Close();
 		}
 	}
 }

@@ -330,7 +330,7 @@ namespace RecordLinkingFramework
             String[] pieces = currentInfo.Data.Split(new[]{' '}, StringSplitOptions.RemoveEmptyEntries);
             if (pieces.Length == 3)
             {
-                day = Int32.Parse(pieces[0]);
+                Int32.TryParse(pieces[0], out day);
                 month = GetMonth(pieces[1]);
                 year = Int32.Parse(pieces[2]);
             } else if (pieces.Length == 2)
@@ -357,7 +357,7 @@ namespace RecordLinkingFramework
                 }
             }
 
-            return -1;
+            return 0;
         }
 
         private string ParseId(string data)
