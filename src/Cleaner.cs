@@ -125,7 +125,7 @@ namespace RecordLinkingFramework
 
         foreach (ChildRelation child in family.Children)
         {
-          if (child.Rank > minRank)
+          if (child.Rank >= minRank)
           {
             cleanChildren.Add(child);
           }

@@ -227,7 +227,7 @@ namespace RecordLinkingFramework
       PlacePartInfo ppi = obj as PlacePartInfo;
       if (ppi != null)
       {
-        if (this.Id == ppi.Id)
+        if (this.Id != 0 && this.Id == ppi.Id)
         {
           equals = true;
         }
@@ -275,7 +275,7 @@ namespace RecordLinkingFramework
 
     public NormalizedPlace(string normalizedString)
     {
-      string[] parts = normalizedString.Split(new char[] { '|' });
+      string[] parts = normalizedString.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
       places = new List<PlaceInfo>(parts.Length);
       foreach (string part in parts)

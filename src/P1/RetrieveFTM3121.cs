@@ -174,7 +174,7 @@ namespace RecordLinkingFramework
             }
 
             // Medial letter substitutions:
-            string tempStr = new String(asciiChars);
+            string tempStr = new String(asciiChars, 0, length);
 
             if (tempStr.Length > 1)
             {
@@ -211,12 +211,12 @@ namespace RecordLinkingFramework
                 if (tempStr.EndsWith("S") || tempStr.EndsWith("Z"))
                 {
                     tempStr.CopyTo(0, asciiChars, 0, tempStr.Length - 1);
-                    length = asciiChars.Length - 1; 
+                    length = tempStr.Length - 1; 
                 }
                 else
                 {
                     tempStr.CopyTo(0, asciiChars, 0, tempStr.Length);
-                    length = asciiChars.Length;
+                    length = tempStr.Length;
                 }
 
                 // Remove trailing A, E, I, O, U, W, Y
@@ -577,7 +577,7 @@ namespace RecordLinkingFramework
             }
 
             // Medial letter substitutions:
-            string tempStr = new String(asciiChars, 0, l);
+            string tempStr = new String(asciiChars, 0, length);
 
             if (tempStr.Length > 1)
             {
@@ -614,12 +614,12 @@ namespace RecordLinkingFramework
                 if (tempStr.EndsWith("S") || tempStr.EndsWith("Z"))
                 {
                     tempStr.CopyTo(0, asciiChars, 0, tempStr.Length - 1);
-                    length = l - 1;
+                    length = tempStr.Length - 1;
                 }
                 else
                 {
                     tempStr.CopyTo(0, asciiChars, 0, tempStr.Length);
-                    length = l;
+                    length = tempStr.Length;
                 }
 
                 // Remove trailing A, E, I, O, U, W, Y

@@ -46,7 +46,7 @@ namespace RecordLinkingFramework
                 int score = 0;
                 if (!Matched[partPos] && otherEntity.CompareParts.Length != 0)
                 {
-                    score = ComputeEntityMatch(partPos, otherEntity, partPos);
+                    score = otherEntity.Matched[partPos] ? 0 : ComputeEntityMatch(partPos, otherEntity, partPos);
                     if (score > 0)
                     {
                         Matched[partPos] = true;
@@ -408,7 +408,7 @@ namespace RecordLinkingFramework
                     this.text = "";
                 }
 
-                isUnknown = IsUnknown(text);
+                isUnknown = IsUnknown(this.text);
 
                 if (text.Length == 1)
                 {
@@ -1340,9 +1340,9 @@ namespace RecordLinkingFramework
 
                         ComputeMismatchScores(placeScores, compare1, compare2);
                         // Adjust state since sometimes only state records are out there
-                        if (placeScores[1] > 0 && placeScores[1] > Weights.defaultWeight)
+                        if (placeScores[2] > 0 && placeScores[2] > Weights.defaultWeight)
                         {
-                            placeScores[1] = (int)(placeScores[1] * .75);
+                            placeScores[2] = (int)(placeScores[2] * .75);
                         }
 
                         int tempScore = 0;
@@ -1765,13 +1765,13 @@ namespace RecordLinkingFramework
                 PlaceInfo bestPlace2 = ((EventPlace) compareAttribute).Place.BestPlace;
                 if (bestPlace1.Country != null && bestPlace2.Country != null)
                 {
-                    if (bestPlace2.Country.Id == bestPlace1.Country.Id || bestPlace2.Country.Text == bestPlace1.Country.Text)
+                    if (bestPlace2.Country.Id != 0 && bestPlace2.Country.Id == bestPlace1.Country.Id || bestPlace2.Country.Text == bestPlace1.Country.Text)
                     {
-                        if (bestPlace2.State == null || bestPlace1.State == null || bestPlace2.State.Id == bestPlace1.State.Id || bestPlace2.State.Text == bestPlace1.State.Text)
+                        if (bestPlace2.State == null || bestPlace1.State == null || bestPlace2.State.Id != 0 && bestPlace2.State.Id == bestPlace1.State.Id || bestPlace2.State.Text == bestPlace1.State.Text)
                         {
-                            if (bestPlace2.County == null || bestPlace1.County == null || bestPlace2.County.Id == bestPlace1.County.Id || bestPlace2.County.Text == bestPlace1.County.Text)
+                            if (bestPlace2.County == null || bestPlace1.County == null || bestPlace2.County.Id != 0 && bestPlace2.County.Id == bestPlace1.County.Id || bestPlace2.County.Text == bestPlace1.County.Text)
                             {
-                                return bestPlace2.City == null || bestPlace1.City == null || (bestPlace2.City.Id == bestPlace1.City.Id || bestPlace2.City.Text == bestPlace1.City.Text);
+                                return bestPlace2.City == null || bestPlace1.City == null || (bestPlace2.City.Id != 0 && bestPlace2.City.Id == bestPlace1.City.Id || bestPlace2.City.Text == bestPlace1.City.Text);
                             }
                         }
                     }

@@ -133,6 +133,67 @@ namespace RecordLinkingFramework.Tests
 			}
 		}
 
+		[Fact]
+		public void NamesScoreBySoundAndUnknownNamesNotAtAll()
+		{
+			Func<string, string, string, string> man = (id, given, surname) => "<person id='" + id + "'><name q='1' g='" + given + "' s='" + surname + "' /><gender q='1' g='m' /><date q='1' t='b' n='1850-01-12' /></person>";
+			string xml = "<table>" + man("70:1", "John", "Knowles") + man("70:2", "John", "Noles") + man("72:1", "John", "Knight") + man("72:2", "John", "Night")
+				+ man("64:1", "Living", "Young") + man("64:2", "Living", "Young") + man("65:2", "living", "Young") + "</table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Func<string, string, int> compare = (id1, id2) => componentManager.ComparisonEngine.ComparePeople(table, Get(table, id1), Get(table, id2));
+				// A silent initial K sounds alike in both pairs.
+				Assert.Equal(compare("72:1", "72:2"), compare("70:1", "70:2"));
+				Assert.Equal(compare("64:1", "65:2"), compare("64:1", "64:2"));
+			}
+		}
+
+		[Theory]
+		[InlineData("ProbabilisticComparisonEngine")]
+		[InlineData("FTM.Research.ContactsComparisonEngine")]
+		public void GenderIsInferredFromTheGivenNameWeights(string engine)
+		{
+			// Jean weighs more as a woman's name than as a man's; Albert only as a man's.
+			string xml = "<table><person id='66:1'><name q='1' g='Jean' s='Young' /></person><person id='67:1'><name q='1' g='Albert' s='Young' /></person></table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig(engine)))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Assert.Equal(Gender.Female, Get(table, "66:1").Gender);
+				Assert.Equal(Gender.Male, Get(table, "67:1").Gender);
+			}
+		}
+
+		[Fact]
+		public void PlacesWithoutIdsAreOneOnlyByTheirText()
+		{
+			string xml = "<table><person id='68:1'><name q='1' g='Ann' s='Lee' />"
+				+ "<place q='1' t='b' n='Sheldon,Franklin,Vermont,USA#1#20' /><place q='1' t='b' n='Fairfield,Franklin,Vermont,USA#1#20' />"
+				+ "<place q='1' t='b' n='Sheldon,Franklin,Vermont,USA#1#20' /></person></table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig()))
+			{
+				Assert.Equal(2, LoadTable(componentManager, xml).GetPerson(new SourceRecord("68:1")).Attributes.GetAttributeList(AttributeType.BirthPlace).Count);
+			}
+		}
+
+		[Fact]
+		public void SimpleEngineIgnoresALowRankedNameWhateverItsPlace()
+		{
+			// The same names, the low-ranked Bill given first or last.
+			string sources = string.Concat(Enumerable.Range(1, 14).Select(id => "<source id='" + id + ":9' />"));
+			string xml = "<table>"
+				+ "<person id='90:1'><name q='1' g='Bill' s='Lee' /><name q='1' g='William' s='Lee'>" + sources + "</name></person>"
+				+ "<person id='91:1'><name q='1' g='William' s='Lee'>" + sources + "</name><name q='1' g='Bill' s='Lee' /></person>"
+				+ "<person id='92:2'><name q='1' g='Bill' s='Lee' /></person>"
+				+ "</table>";
+			using (ComponentManager componentManager = Load(Samples.MemoryConfig("SimpleComparisonEngine")))
+			{
+				ConsolidationTable table = LoadTable(componentManager, xml);
+				Assert.Equal(componentManager.ComparisonEngine.ComparePeople(table, Get(table, "91:1"), Get(table, "92:2")),
+					componentManager.ComparisonEngine.ComparePeople(table, Get(table, "90:1"), Get(table, "92:2")));
+			}
+		}
+
 		[Theory]
 		[InlineData("ProbabilisticComparisonEngine")]
 		[InlineData("SimpleComparisonEngine")]

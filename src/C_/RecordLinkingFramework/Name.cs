@@ -67,7 +67,7 @@ namespace RecordLinkingFramework
     public string GivenName
     {
       get { return givenName; }
-      set { givenName = ((value == null) || (value.Length == 0)) ? null : CleanName(value); }
+      set { givenName = ((value == null) || (value.Length == 0)) ? null : CleanName(value); completeness = Int32.MinValue; }
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ namespace RecordLinkingFramework
     public string Surname
     {
       get { return surname; }
-      set { surname = ((value == null) || (value.Length == 0)) ? null : CleanName(value); }
+      set { surname = ((value == null) || (value.Length == 0)) ? null : CleanName(value); completeness = Int32.MinValue; }
     }
 
     /// <summary>

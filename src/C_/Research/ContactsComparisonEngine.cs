@@ -60,12 +60,12 @@ namespace FTM.Research
 	  {
 	    if (person1 == null)
 	    {
-	      throw new ArgumentException("person1", ProjectStrings.PersonCannotBeNull);
+	      throw new ArgumentException(ProjectStrings.PersonCannotBeNull, "person1");
 	    }
 
 	    if (person2 == null)
 	    {
-	      throw new ArgumentException("person2", ProjectStrings.PersonCannotBeNull);
+	      throw new ArgumentException(ProjectStrings.PersonCannotBeNull, "person2");
 	    }
 
 	    if (person1.Equals(person2))
@@ -223,15 +223,15 @@ namespace FTM.Research
       foreach (var namePart in nameParts)
       {
         int maleWeight, femaleWeight;
-        _score.GetNameWeights(namePart, out maleWeight, out femaleWeight);
+        _score.GetNameWeights(namePart, out femaleWeight, out maleWeight);
         // have to have one with a positive weight and one with a negative weight to be unequivocal...
         if (maleWeight > 0 && femaleWeight < 0)
         {
-          ++femaleCount;
+          ++maleCount;
         }
         else if (femaleWeight > 0 && maleWeight < 0)
         {
-          ++maleCount;
+          ++femaleCount;
         }
         else if (femaleWeight > 0 && maleWeight > 0)
         {

@@ -379,7 +379,7 @@ namespace RecordLinkingFramework
 					}
 					else if (maleWeight > 0 && femaleWeight > 0 && Math.Abs(maleWeight - femaleWeight) >= MinimumNameScore)
 					{
-						if (maleWeight < femaleWeight)
+						if (maleWeight > femaleWeight)
 						{
 							maleCount++;
 						}

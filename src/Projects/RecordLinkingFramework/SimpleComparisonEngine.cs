@@ -180,12 +180,14 @@ namespace RecordLinkingFramework
 			ICollection<Attribute> names1 = attributes1.GetAttributeList(AttributeType.Name);
 			ICollection<Attribute> names2 = attributes2.GetAttributeList(AttributeType.Name);
 			int maxRank = 0;
+			foreach (NameAttribute name in names1) NormalizeRank(name.Rank, ref maxRank);
 			foreach (NameAttribute name1 in names1)
 			{
 				int normalizedRank1 = NormalizeRank(name1.Rank, ref maxRank);
 				if (normalizedRank1 > considerationThreshold)
 				{
 					int maxRank2 = 0;
+					foreach (NameAttribute name in names2) NormalizeRank(name.Rank, ref maxRank2);
 					foreach (NameAttribute name2 in names2)
 					{
 						int tmpScore = 0;

@@ -633,10 +633,10 @@ namespace RecordLinkingFramework
 		}
 
 
-		// _commonChars and _observedPositions are static on purpose.  They are resued repeatedly by all Weights instances to save
+		// _commonChars and _observedPositions are static (one pair per thread) on purpose.  They are resued repeatedly by all Weights instances to save
 		// further memory allocations.  It is quicker to clear StringBuilder and a HashSet instead of create a new one.
-		private static StringBuilder _commonChars = null;
-		private static HashSet<int> _observedPositions = null;
+		[ThreadStatic] private static StringBuilder _commonChars = null;
+		[ThreadStatic] private static HashSet<int> _observedPositions = null;
 
 		private static string FindCommonCharacters_OptimizedImpl(string string1, string string2, int halfLength)
 		{
@@ -651,8 +651,8 @@ namespace RecordLinkingFramework
 				}
 			}
 
-			_commonChars.Clear();
-			_observedPositions.Clear();
+			(_commonChars ??= new StringBuilder()).Clear();
+			(_observedPositions ??= new HashSet<int>()).Clear();
 
 			// get input lengths
 			var l1 = string1.Length;
@@ -716,8 +716,8 @@ namespace RecordLinkingFramework
 				}
 			}
 
-			_commonChars.Clear();
-			_observedPositions.Clear();
+			(_commonChars ??= new StringBuilder()).Clear();
+			(_observedPositions ??= new HashSet<int>()).Clear();
 
 			// Get input lengths
 			var l1 = string1.Length;

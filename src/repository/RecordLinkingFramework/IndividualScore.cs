@@ -82,13 +82,13 @@ namespace RecordLinkingFramework
     public int NumFieldsMatched
     {
       get { return numFieldsMatched; }
-      set { AccumulateScore(value, ref numFieldsMatched); }
+      set { numFieldsMatched = value; }
     }
 
     public int NumFieldsMismatched
     {
       get { return numFieldsMismatched; }
-      set { AccumulateScore(value, ref numFieldsMismatched); }
+      set { numFieldsMismatched = value; }
     }
 
     public override string ToString()
