@@ -276,6 +276,8 @@ namespace RecordLinkingFramework
               //read bytes until we get to the appropriate delimiter
               int delimiterPosition = 0;
               byte[] buffer = new byte[1];
+              char[] chars = new char[2];
+              Decoder decoder = Encoding.UTF8.GetDecoder();
               while (delimiterPosition != endDelimiter.Length)
               {
                 int bytesRead = this.socket.Receive(buffer);
@@ -285,7 +287,7 @@ namespace RecordLinkingFramework
                 }
                 byte b = buffer[0];
                 delimiterPosition = b == endDelimiter[delimiterPosition] ? delimiterPosition + 1 : 0;
-                responseBuilder.Append((char)b);
+                responseBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, 1, chars, 0));
               }
 
               string responseString = responseBuilder.ToString();

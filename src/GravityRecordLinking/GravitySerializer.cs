@@ -433,7 +433,7 @@ namespace RecordLinkingFramework
             }
             else if (name.GivenName == null)
             {
-                name.GivenName = textForm;
+                name.GivenName = textForm.EndsWith(name.Surname) ? textForm.Substring(0, textForm.Length - name.Surname.Length).Trim() : textForm;
             }
         }
 
@@ -450,7 +450,7 @@ namespace RecordLinkingFramework
                     {
                         case (uint)GravityFieldInfoComponent.gender:
                             string male = GetForm(fieldElement, 1, null);
-                            if (male != null)
+                            if (!string.IsNullOrEmpty(male))
                             {
                                 GenderAttribute gender = new GenderAttribute();
                                 gender.Male = Char.ToLower(male[0]) == 'm';

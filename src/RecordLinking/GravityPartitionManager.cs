@@ -186,13 +186,10 @@ namespace RecordLinkingFramework
 
         private void HandleGravityErrors(XmlElement responseElement, string query)
         {
-            if (Monitor.IsMonitoring(ReportingLevel.Error))
+            XmlNode errorElement = responseElement.SelectSingleNode("/package/response/exception");
+            if (errorElement != null)
             {
-                XmlNode errorElement = responseElement.SelectSingleNode("/package/response/exception");
-                if (errorElement != null)
-                {
-                    throw new Exception(XmlUtil.GetAttributeValue(errorElement, "message"));
-                }
+                throw new Exception(XmlUtil.GetAttributeValue(errorElement, "message"));
             }
         }
 

@@ -55,9 +55,7 @@ namespace GravityStandIn
 				{
 					string text = Encoding.UTF8.GetString(request.ToArray()).TrimStart();
 					request.Clear();
-					// The clients read the answer one byte to a character: what is outside ASCII goes as a character reference.
-					string response = Regex.Replace("<package><response>" + Answer(text) + "</response></package>", @"[\uD800-\uDBFF][\uDC00-\uDFFF]|[^\u0000-\u007F]", m => "&#" + char.ConvertToUtf32(m.Value, 0) + ";");
-					socket.Send(Encoding.ASCII.GetBytes(response));
+					socket.Send(Encoding.UTF8.GetBytes("<package><response>" + Answer(text) + "</response></package>"));
 				}
 			}
 		}

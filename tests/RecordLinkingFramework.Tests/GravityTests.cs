@@ -28,9 +28,10 @@ namespace RecordLinkingFramework.Tests
 		public void GetPersonReadsNamesDatesAndRelations()
 		{
 			string output;
-			Assert.Equal(0, Samples.Run(out output, "GetPerson", "config=" + config + ";people=2103:21+2102:21", "Warning"));
+			Assert.Equal(0, Samples.Run(out output, "GetPerson", "config=" + config + ";people=2103:21+2102:21+2104:21", "Warning"));
 			Assert.Contains("<name q='145' g='Parley' s='Allred' />", output);
 			Assert.Contains("<name q='145' g='Zina' s='Müller' />", output);
+			Assert.Contains("<name q='145' g='Lydia' s='Allred' />", output);
 			Assert.Contains("<date q='145' t='b' n='1845-10-12' />", output);
 			Assert.Contains("<place q='145' t='b' n='Pocatello#1004#85,Bannock#103#70,Idaho#11#50,USA#1#20' />", output);
 			Assert.Contains("<parent f='2101:21' m='2102:21' />", output);
@@ -56,6 +57,8 @@ namespace RecordLinkingFramework.Tests
 			Assert.Equal(0, Samples.Run(out output, "GetPartition", "config=" + farmConfig + ";people=2203:22;sources=D:21", "Info"));
 			Assert.Contains("LoadBalancedGravityConnector using Ra: 127.0.0.1:", output);
 			Assert.Contains("2103:21 ", output);
+			Assert.Equal(0, Samples.Run(out output, "GetPerson", "config=" + farmConfig + ";people=2102:21", "Warning"));
+			Assert.Contains("s='Müller'", output);
 		}
 
 		[Fact]
@@ -81,8 +84,8 @@ namespace RecordLinkingFramework.Tests
 			string output;
 			Samples.Run(out output, "ComparePerson", "config=" + config + ";people=9999:21+2201:22", "Warning");
 			Assert.Contains("9999:21 was not found or contains no information.", output);
-			// A quote in the database list makes the collator answer with an exception.
-			Assert.Equal(1, Samples.Run(out output, "GetPartition", "config=" + config + ";people=2101:21;sources=D:41'", "Warning"));
+			// A quote in the database list makes the collator answer with an exception, whatever the reporting level.
+			Assert.Equal(1, Samples.Run(out output, "GetPartition", "config=" + config + ";people=2101:21;sources=D:41'", "Fatal"));
 			Assert.Contains("Name cannot begin with the ''' character", output);
 
 			server.Dispose();

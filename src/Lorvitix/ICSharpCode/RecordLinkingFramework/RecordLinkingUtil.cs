@@ -86,13 +86,15 @@ namespace RecordLinkingFramework
 			StringBuilder responseBuffer = new StringBuilder();
 			int endMatchIndex = 0;
 			byte[] singleByteBuffer = new byte[1];
+			char[] receivedChars = new char[2];
+			Decoder decoder = Encoding.UTF8.GetDecoder();
 			while(endMatchIndex != endDelimiter.Length)
 			{
 				int returnedLength = gravityServer.Receive(singleByteBuffer);
 				if(returnedLength == 0) throw new Exception(ProjectStrings.ConnectionClosedWithoutCompletingResponse);
 				byte receivedByte = singleByteBuffer[0];
 				endMatchIndex = receivedByte == endDelimiter[endMatchIndex] ? endMatchIndex + 1 : 0;
-				responseBuffer.Append((char) receivedByte);
+				responseBuffer.Append(receivedChars, 0, decoder.GetChars(singleByteBuffer, 0, 1, receivedChars, 0));
 			}
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
