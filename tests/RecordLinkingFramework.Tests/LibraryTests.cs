@@ -24,6 +24,8 @@ namespace RecordLinkingFramework.Tests
 			+ "<family q='1' f='10:3' m='11:3'><child q='1' c='2:3' /><child q='1' c='3:3' /><child q='1' c='4:3' /><child q='1' c='6:3' /></family>"
 			+ "</table>";
 
+		private static readonly string FourteenSources = string.Concat(Enumerable.Range(1, 14).Select(id => "<source id='" + id + ":9' />"));
+
 		private static ComponentManager Load(string config)
 		{
 			using (StreamReader reader = new StreamReader(config))
@@ -180,7 +182,7 @@ namespace RecordLinkingFramework.Tests
 		public void SimpleEngineIgnoresALowRankedNameWhateverItsPlace()
 		{
 			// The same names, the low-ranked Bill given first or last.
-			string sources = string.Concat(Enumerable.Range(1, 14).Select(id => "<source id='" + id + ":9' />"));
+			string sources = FourteenSources;
 			string xml = "<table>"
 				+ "<person id='90:1'><name q='1' g='Bill' s='Lee' /><name q='1' g='William' s='Lee'>" + sources + "</name></person>"
 				+ "<person id='91:1'><name q='1' g='William' s='Lee'>" + sources + "</name><name q='1' g='Bill' s='Lee' /></person>"
@@ -273,7 +275,7 @@ namespace RecordLinkingFramework.Tests
 		public void SimpleCleanerDropsWhatIsRankedBelowItsWindowAndNullCleanerNothing()
 		{
 			// Fourteen sources rank an attribute or relation above the cleaner's minimum (600), one source far below it.
-			string sources = string.Concat(Enumerable.Range(1, 14).Select(id => "<source id='" + id + ":9' />"));
+			string sources = FourteenSources;
 			string xml = "<table>"
 				+ "<person id='30:3'><name q='1' g='Ann' s='Lee'>" + sources + "</name><name q='1' g='Mary' s='Fox' />"
 				+ "<marriage f='31:3' m='30:3' /><marriage f='32:3' m='30:3' /></person>"
