@@ -35,6 +35,7 @@ namespace RecordLinkingFramework
       GravityServer raServer = new GravityServer(raServerString, sendTimeout, receiveTimeout);
       XmlElement raPackage = raServer.MakeRequest(
         "s<package><request command='GetStatistics'><param name='type' value='3' /></request></package>");
+      raServer.Close();
       InitializePool(raPackage);
 
       Monitor.Event(MonitorEvent.Unspecified, ReportingLevel.Info, "LoadBalancedGravityConnector using Ra: " + raServerString + ", farm: " + farmString);
@@ -42,6 +43,8 @@ namespace RecordLinkingFramework
 
     public void Dispose()
     {
+      collatorPool.Close();
+      docStorePool.Close();
     }
 
     public XmlElement MakeRequest(string requestMessage, PoolTypes poolType)
@@ -122,7 +125,19 @@ namespace RecordLinkingFramework
           if (node != null)
           {
             servers.Remove(node);
+            node.Value.Close();
             this.nextServer = null;
+          }
+        }
+      }
+
+      public void Close()
+      {
+        lock (servers)
+        {
+          foreach (GravityServer server in servers)
+          {
+            server.Close();
           }
         }
       }
@@ -142,11 +157,12 @@ namespace RecordLinkingFramework
 
       private LinkedListNode<GravityServer> FindServer(string serverName)
       {
+        GravityServer server = new GravityServer(serverName);
         LinkedListNode<GravityServer> found = null;
         LinkedListNode<GravityServer> node = servers.First;
         while (node != null && found == null)
         {
-          if (serverName.StartsWith(node.Value.ServerName))
+          if (server.ServerName == node.Value.ServerName && server.Port == node.Value.Port)
           {
             found = node;
           }
@@ -248,7 +264,7 @@ namespace RecordLinkingFramework
                   catch (Exception)
                   {
                     NextAttemptTime = DateTime.Now.Add(RetryWaitPeriod);
-                    this.socket = null;
+                    Close();
                   }
                 }
               }
@@ -322,6 +338,18 @@ namespace RecordLinkingFramework
         return package;
       }
 
+
+      public void Close()
+      {
+        lock (this)
+        {
+          if (this.socket != null)
+          {
+            this.socket.Close();
+            this.socket = null;
+          }
+        }
+      }
 
       private void ConnectToGravityServer()
       {

@@ -36,7 +36,7 @@ namespace RecordLinkingFramework
         throw new Exception("Unknown pool type requested. " + poolType.ToString());
       }
 
-      Socket socket = RecordLinkingUtil.ConnectToGravityServer(serverString);
+      using Socket socket = RecordLinkingUtil.ConnectToGravityServer(serverString);
       XmlElement package = RecordLinkingUtil.MakeGravityRequest(socket, requestMessage);
       return package;
     }

@@ -118,7 +118,15 @@ namespace RecordLinkingFramework
 			Socket gravityServer = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 			gravityServer.SendTimeout = 60000;
 			gravityServer.ReceiveTimeout = 180000;
-			gravityServer.Connect(serverEndPoint);
+			try
+			{
+				gravityServer.Connect(serverEndPoint);
+			}
+			catch
+			{
+				gravityServer.Close();
+				throw;
+			}
 			return gravityServer;
 		}
 	}
