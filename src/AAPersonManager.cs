@@ -72,8 +72,8 @@ namespace RecordLinkingFramework
       foreach (XmlElement personaNode in personaNodes)
       {
         string pidString = XmlUtil.GetAttributeValue(personaNode, "rid");
-        string name = GetPersonString(connection, new SourceRecord(Int64.Parse(pidString), source.DbId));
-        builder.Append(name);
+        string personaString = GetPersonString(connection, new SourceRecord(Int64.Parse(pidString), source.DbId));
+        builder.Append(personaString);
       }
       builder.Append("</message></messages>");
 
@@ -84,7 +84,7 @@ namespace RecordLinkingFramework
 
     private string GetPersonString(SqlConnection connection, SourceRecord source)
     {
-      string person = "";
+      string sourcesString = "";
 
       //Add person and sources.
       bool addSolvedSources2 = true;
@@ -96,15 +96,15 @@ namespace RecordLinkingFramework
       }
       if (personString != null && addSolvedSources2)
       {
-        person = GetSourcesString(connection, source.Pid, "SolvedSources2");
+        sourcesString = GetSourcesString(connection, source.Pid, "SolvedSources2");
       }
       else
       {
-        person = GetSourcesString(connection, source.Pid, "Sources");
-        person += GetSourcesString(connection, source.Pid, "Sources2");
+        sourcesString = GetSourcesString(connection, source.Pid, "Sources");
+        sourcesString += GetSourcesString(connection, source.Pid, "Sources2");
       }
 
-      return string.Format("<p pid='{0}'>{1}{2}</p>", source.Pid.ToString(), personString, person);
+      return string.Format("<p pid='{0}'>{1}{2}</p>", source.Pid.ToString(), personString, sourcesString);
     }
 
     private string ReadPersonString(SqlConnection connection, long pid, string tableName)

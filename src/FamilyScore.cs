@@ -189,22 +189,22 @@ namespace RecordLinkingFramework
 				score4Marriage = score.MinFamilyScore;
 			else
 			{
-				Person spouse1Pers  = consolidationTable.GetPerson(marriage1.FamilyId.Father);
-				Person spouse2Pers  = consolidationTable.GetPerson(marriage2.FamilyId.Father);
-				Person spouse1Pers2 = consolidationTable.GetPerson(marriage1.FamilyId.Mother);
-				Person spouse2Pers2 = consolidationTable.GetPerson(marriage2.FamilyId.Mother);
+				Person father1 = consolidationTable.GetPerson(marriage1.FamilyId.Father);
+				Person father2 = consolidationTable.GetPerson(marriage2.FamilyId.Father);
+				Person mother1 = consolidationTable.GetPerson(marriage1.FamilyId.Mother);
+				Person mother2 = consolidationTable.GetPerson(marriage2.FamilyId.Mother);
 				spouseScore = new SpouseScore();
-				if(spouse1Pers != null && spouse2Pers != null &&
-					(spouse1Pers.Source == person1.Source || spouse1Pers.Source == person2.Source))
+				if(father1 != null && father2 != null &&
+					(father1.Source == person1.Source || father1.Source == person2.Source))
 				{
-					if(spouse1Pers2 != null && spouse2Pers2 != null)
-						spouseScore = new SpouseScore(consolidationTable, spouse1Pers2, spouse2Pers2, 
+					if(mother1 != null && mother2 != null)
+						spouseScore = new SpouseScore(consolidationTable, mother1, mother2, 
 							person1, person2, pivotScore, score);
 				}
-				else if(spouse1Pers2 != null && spouse2Pers2 != null &&
-					(spouse1Pers2.Source == person1.Source || spouse1Pers2.Source == person2.Source))
+				else if(mother1 != null && mother2 != null &&
+					(mother1.Source == person1.Source || mother1.Source == person2.Source))
 				{
-					spouseScore = new SpouseScore(consolidationTable, spouse1Pers, spouse2Pers, 
+					spouseScore = new SpouseScore(consolidationTable, father1, father2, 
 						person1, person2, pivotScore, score);
 				}
 

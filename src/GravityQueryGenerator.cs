@@ -43,17 +43,17 @@ namespace RecordLinkingFramework
                 new QueryTemplate(" (surname (weight {1} (field 80018003 {0})))",
                 0.75)),
 
-                motherGivenNames = new GivenNameQueryGenerator(AttributeType.Name,
+                fatherGivenNames = new GivenNameQueryGenerator(AttributeType.Name,
                 new QueryTemplate(" (given-name (weight {1} (field 8000c002 {0})))",
                 0.5)),
-                motherSurnames = new SurnameQueryGenerator(AttributeType.Name,
+                fatherSurnames = new SurnameQueryGenerator(AttributeType.Name,
                 new QueryTemplate(" (surname (weight {1} (field 8000c003 {0})))",
                 0.5)),
 
-                fatherGivenNames = new GivenNameQueryGenerator(AttributeType.Name,
+                motherGivenNames = new GivenNameQueryGenerator(AttributeType.Name,
                 new QueryTemplate(" (given-name (weight {1} (field 80008002 {0})))",
                 0.5)),
-                fatherSurnames = new SurnameQueryGenerator(AttributeType.Name,
+                motherSurnames = new SurnameQueryGenerator(AttributeType.Name,
                 new QueryTemplate(" (surname (weight {1} (field 80008003 {0})))",
                 0.5)),
 
@@ -105,10 +105,10 @@ namespace RecordLinkingFramework
                 }
                 foreach (FamilyRelation rel in sourcePerson.Parents)
                 {
-                    motherGivenNames.Add(consolidationTable, rel.FamilyId.Father);
-                    motherSurnames.Add(consolidationTable, rel.FamilyId.Father);
-                    fatherGivenNames.Add(consolidationTable, rel.FamilyId.Mother);
-                    fatherSurnames.Add(consolidationTable, rel.FamilyId.Mother);
+                    fatherGivenNames.Add(consolidationTable, rel.FamilyId.Father);
+                    fatherSurnames.Add(consolidationTable, rel.FamilyId.Father);
+                    motherGivenNames.Add(consolidationTable, rel.FamilyId.Mother);
+                    motherSurnames.Add(consolidationTable, rel.FamilyId.Mother);
                     if (--maxParents <= 0)
                         break;
                 }
@@ -130,10 +130,10 @@ namespace RecordLinkingFramework
             deathPlace.Generate(queryBuffer, maxItems, ref maxTerms);
             spouseGivenNames.Generate(queryBuffer, maxItems, ref maxTerms);
             spouseSurnames.Generate(queryBuffer, maxItems, ref maxTerms);
-            motherGivenNames.Generate(queryBuffer, maxItems, ref maxTerms);
-            motherSurnames.Generate(queryBuffer, maxItems, ref maxTerms);
             fatherGivenNames.Generate(queryBuffer, maxItems, ref maxTerms);
             fatherSurnames.Generate(queryBuffer, maxItems, ref maxTerms);
+            motherGivenNames.Generate(queryBuffer, maxItems, ref maxTerms);
+            motherSurnames.Generate(queryBuffer, maxItems, ref maxTerms);
 
             queryBuffer.Append(")");
             return queryBuffer.ToString();
@@ -208,15 +208,15 @@ namespace RecordLinkingFramework
 
             public void Generate(StringBuilder queryBuffer, int maxItems, ref int totalMaxTerms)
             {
-                double hr = -1.0;
+                double highestRank = -1.0;
                 foreach (Attribute a in attributeList)
                 {
-                    if (a.Rank > hr)
-                        hr = a.Rank;
+                    if (a.Rank > highestRank)
+                        highestRank = a.Rank;
                 }
                 foreach (Attribute a in attributeList)
                 {
-                    int rank = (int)((a.Rank / hr) * 100.0);
+                    int rank = (int)((a.Rank / highestRank) * 100.0);
                     if (rank > 25)
                     {
                         Generate(a, queryBuffer, rank, ref maxItems, ref totalMaxTerms);

@@ -24,7 +24,7 @@ namespace RecordLinkingFramework
   }
 
   /// <summary>
-  /// Tables that capture the composite pitch and the consolidated pitches.
+  /// Tables that capture the composite people and the people consolidated into them.
   /// </summary>
   public class ConsolidationTable : IEnumerable<KeyValuePair<Person, UniqueList<ConsolidationInfo>>>
   {
@@ -45,7 +45,7 @@ namespace RecordLinkingFramework
       }
       if (componentManager.PersonManager == null)
       {
-        throw new Exception(ProjectStrings.UnableToCreateConsolidationTable2);
+        throw new Exception(ProjectStrings.UnableToCreateConsolidationTableWithoutPersonManager);
       }
       this.componentManager = componentManager;
     }
@@ -383,9 +383,9 @@ namespace RecordLinkingFramework
       {
         FamilyRelation[] combineParentArray = combinePerson.Parents.ToFamilyRelationArray();
 
-        foreach (FamilyRelation find in combineParentArray)
+        foreach (FamilyRelation combineParent in combineParentArray)
         {
-          FamilyRelation combineFamily = find;
+          FamilyRelation combineFamily = combineParent;
           FamilyRelation targetFamily;
           MatchType matchType = comparisonEngine.MatchFamilyRelation(combineFamily, compositePerson.Parents, out targetFamily);
 
@@ -399,7 +399,7 @@ namespace RecordLinkingFramework
             ChildRelation childRelation = combineFamily.FindChild(combinePerson.Source);
             childRelation.Child = compositePerson.Source;
             compositePerson.Parents.Add(combineFamily);
-            combinePerson.Parents.Remove(find);
+            combinePerson.Parents.Remove(combineParent);
           }
           else if (matchType == MatchType.partialMatch)        // i.e. one missing and one equal
           {
@@ -411,9 +411,9 @@ namespace RecordLinkingFramework
               compositePerson.Parents.Add(combineFamily);
 
               // switcheroo - so we don't mess up the rest of this function
-              FamilyRelation foo = targetFamily;
+              FamilyRelation previousTargetFamily = targetFamily;
               targetFamily = combineFamily;
-              combineFamily = foo;
+              combineFamily = previousTargetFamily;
             }
 
             CombineMarriage(consolidationTable, targetFamily, combineFamily, compositePerson);

@@ -127,8 +127,8 @@ namespace RecordLinkingFramework
                 {
                     if (currentInfo.Command[0] == '@')
                     {
-                        string id = currentInfo.Data;
-                        if (id == "FAM")
+                        string recordType = currentInfo.Data;
+                        if (recordType == "FAM")
                         {
                             ParseFamily();
                         } else
@@ -153,8 +153,8 @@ namespace RecordLinkingFramework
                 {
                     if (currentInfo.Command[0] == '@')
                     {
-                        string id = currentInfo.Data;
-                        if (id == "INDI")
+                        string recordType = currentInfo.Data;
+                        if (recordType == "INDI")
                         {
                             ParseIndividual();
                         } else

@@ -449,11 +449,11 @@ namespace RecordLinkingFramework
                     switch (component)
                     {
                         case (uint)GravityFieldInfoComponent.gender:
-                            string male = GetForm(fieldElement, 1, null);
-                            if (!string.IsNullOrEmpty(male))
+                            string genderForm = GetForm(fieldElement, 1, null);
+                            if (!string.IsNullOrEmpty(genderForm))
                             {
                                 GenderAttribute gender = new GenderAttribute();
-                                gender.Male = Char.ToLower(male[0]) == 'm';
+                                gender.Male = Char.ToLower(genderForm[0]) == 'm';
                                 if (attributes != null)
                                 {
                                     attributes.Add(gender);

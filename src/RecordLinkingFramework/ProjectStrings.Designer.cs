@@ -202,9 +202,9 @@ namespace RecordLinkingFramework {
             }
         }
         
-        internal static string UnableToCreateConsolidationTable2 {
+        internal static string UnableToCreateConsolidationTableWithoutPersonManager {
             get {
-                return ResourceManager.GetString("UnableToCreateConsolidationTable2", resourceCulture);
+                return ResourceManager.GetString("UnableToCreateConsolidationTableWithoutPersonManager", resourceCulture);
             }
         }
         

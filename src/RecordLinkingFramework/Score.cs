@@ -769,13 +769,13 @@ namespace RecordLinkingFramework
         ////////////////////////////////////////////////////////////////////////
         private int ComputeTotalNameScore(int[] nameScores, EntityComparer compare1, EntityComparer compare2)
         {
-            bool allZeroes = false;
+            bool anyPositive = false;
             bool nonZeroGiven = false;
             for (int i = 0; i < nameScores.Length; i++)
             {
                 if (nameScores[i] > 0)
                 {
-                    allZeroes = true;
+                    anyPositive = true;
                 }
 
                 if (i > 0 && nameScores[i] > 0)
@@ -806,24 +806,24 @@ namespace RecordLinkingFramework
             if (nameScores.Length > 2)
             {
                 int bestMiddleScore = 0;
-                int bestMiddleLastLetterMatchScore = -1;
+                int bestMiddleIndex = -1;
                 for (int i = Weights.firstMiddleNameCompareIndex; i < nameScores.Length; i++)
                 {
                     if (bestMiddleScore == 0 && nameScores[i] < 0)
                     {
                         bestMiddleScore = nameScores[i];
-                        bestMiddleLastLetterMatchScore = i;
+                        bestMiddleIndex = i;
                     }
                     else if (nameScores[i] > bestMiddleScore)
                     {
                         bestMiddleScore = nameScores[i];
-                        bestMiddleLastLetterMatchScore = i;
+                        bestMiddleIndex = i;
                     }
                 }
 
                 if (bestMiddleScore > 0 && nameScores[Weights.lastNameCompareIndex] > 0 && nameScores[Weights.firstNameCompareIndex] < 0)
                 {
-                    if (compare1.Matched[bestMiddleLastLetterMatchScore] && compare1.CompareParts[bestMiddleLastLetterMatchScore].Word.isInitial || compare2.Matched[bestMiddleLastLetterMatchScore] && compare2.CompareParts[bestMiddleLastLetterMatchScore].Word.isInitial)
+                    if (compare1.Matched[bestMiddleIndex] && compare1.CompareParts[bestMiddleIndex].Word.isInitial || compare2.Matched[bestMiddleIndex] && compare2.CompareParts[bestMiddleIndex].Word.isInitial)
                     {
                         bestMiddleScore = bestMiddleScore / 10;
                         if (bestMiddleScore == 0)
@@ -836,12 +836,12 @@ namespace RecordLinkingFramework
                 score += bestMiddleScore;
             }
 
-            if (!allZeroes)
+            if (!anyPositive)
             {
                 score *= 2;
             }
 
-            if (score == 0 & allZeroes)
+            if (score == 0 & anyPositive)
             {
                 score = 1;
             }

@@ -68,26 +68,26 @@ namespace RecordLinkingFramework
 			int birthDateScore = ScoreBirthDates(person1.Attributes, person2.Attributes);
 			int fatherScore = 0;
 			int motherScore = 0;
-			foreach (FamilyRelation r in person1.Parents)
+			foreach (FamilyRelation parents1 in person1.Parents)
 			{
-				Person fath = consolidationTable.GetPerson(r.FamilyId.Father);
-				Person moth = consolidationTable.GetPerson(r.FamilyId.Mother);
-				foreach (FamilyRelation o in person2.Parents)
+				Person father1 = consolidationTable.GetPerson(parents1.FamilyId.Father);
+				Person mother1 = consolidationTable.GetPerson(parents1.FamilyId.Mother);
+				foreach (FamilyRelation parents2 in person2.Parents)
 				{
-					if (fath != null)
+					if (father1 != null)
 					{
-						Person father = consolidationTable.GetPerson(o.FamilyId.Father);
-						if (father != null)
+						Person father2 = consolidationTable.GetPerson(parents2.FamilyId.Father);
+						if (father2 != null)
 						{
-							fatherScore = Math.Max(ScoreNames(fath.Attributes, father.Attributes), fatherScore);
+							fatherScore = Math.Max(ScoreNames(father1.Attributes, father2.Attributes), fatherScore);
 						}
 					}
-					if (moth != null)
+					if (mother1 != null)
 					{
-						Person mother = consolidationTable.GetPerson(o.FamilyId.Mother);
-						if (mother != null)
+						Person mother2 = consolidationTable.GetPerson(parents2.FamilyId.Mother);
+						if (mother2 != null)
 						{
-							motherScore = Math.Max(ScoreNames(moth.Attributes, mother.Attributes), motherScore);
+							motherScore = Math.Max(ScoreNames(mother1.Attributes, mother2.Attributes), motherScore);
 						}
 					}
 				}

@@ -35,14 +35,14 @@ namespace RecordLinkingFramework
 			HttpWebRequest request = (HttpWebRequest) WebRequest.Create(fullUrl);
 			request.KeepAlive = false;
 			request.Method = "GET";
-			using(HttpWebResponse help = (HttpWebResponse) request.GetResponse())
+			using(HttpWebResponse response = (HttpWebResponse) request.GetResponse())
 			{
-				if(help.StatusCode == HttpStatusCode.OK)
+				if(response.StatusCode == HttpStatusCode.OK)
 				{
 					int bytesRead;
 					byte[] buffer = new byte[10*1024];
 					MemoryStream memoryStream = new MemoryStream();
-					Stream responseStream = help.GetResponseStream();
+					Stream responseStream = response.GetResponseStream();
 					while((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) != 0)
 					{
 						memoryStream.Write(buffer, 0, bytesRead);
@@ -64,7 +64,7 @@ namespace RecordLinkingFramework
 			// now that we have the parameters, we execute the request
 			string response = null;
 			string scriptRequestString = string.Format("GET {0} HTTP/1.0\r\nAccept: text/xml\r\nUser-Agent: TaldaTor/2.0\r\nHost: {1}\r\n\r\n", url, this.serverName);
-			byte[] responseBuffer = Encoding.UTF8.GetBytes(scriptRequestString);
+			byte[] requestBuffer = Encoding.UTF8.GetBytes(scriptRequestString);
 			using(Socket socket = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
 			{
 				try
@@ -74,7 +74,7 @@ namespace RecordLinkingFramework
 					socket.LingerState = new LingerOption(true, 0);
 				
 					socket.Connect(serverEndPoint);
-					socket.Send(responseBuffer);
+					socket.Send(requestBuffer);
 					response = ReadResponse(socket);
 				}
 				finally

@@ -51,17 +51,17 @@ namespace RecordLinkingFramework
             Person person = null;
             try
             {
-                SingleHttpRequest shr = new SingleHttpRequest(serverUri.Host, serverUri.Port);
+                SingleHttpRequest httpRequest = new SingleHttpRequest(serverUri.Host, serverUri.Port);
 
 
                 var startTime = DateTime.Now;
                 string walkTreeUrlPath = string.Format("{0}?app=rlg&op=walktree&tid={1}&pid={2}&gen=1", serverUri.PathAndQuery, source.GroupId, source.Pid);
-                var walkTreeRoot = shr.ExecuteXmlRequest(walkTreeUrlPath);
+                var walkTreeRoot = httpRequest.ExecuteXmlRequest(walkTreeUrlPath);
                 getPersonWalkTreeStatisticTime += DateTime.Now.Subtract(startTime);
 
                 startTime = DateTime.Now;
                 string listCitationsUrlPath = string.Format("{0}?app=rlg&op=listcitations&tid={1}&pid={2}", serverUri.PathAndQuery, source.GroupId, source.Pid);
-                var listCitationsRoot = shr.ExecuteXmlRequest(listCitationsUrlPath);
+                var listCitationsRoot = httpRequest.ExecuteXmlRequest(listCitationsUrlPath);
                 getPersonListCitationsStatisticTime += DateTime.Now.Subtract(startTime);
 
                 person = new MemberTreeSerializer(componentManager).Read(consolidationTable, source, walkTreeRoot, listCitationsRoot);
