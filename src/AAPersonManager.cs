@@ -43,7 +43,7 @@ namespace RecordLinkingFramework
           string personString = GetPersonString(connection, source);
           XmlElement packageElement = CreatePersonElement(connection, source, personString);
 
-          person = new OwtSerializer(componentManager).Read(consolidationTable, packageElement, null, 5);
+          person = new OwtSerializer(componentManager).Read(consolidationTable, packageElement, null, SourceRecord.AA_DBID);
         }
       }
       catch (Exception e)

@@ -39,7 +39,7 @@ namespace RecordLinkingFramework
 					{
 						Person person2 = consolidationTable.GetPerson(children2[j].Child);
 						scores[i,j] = new IndividualScore(consolidationTable, person1, person2, false, score).TotalScore;
-						if(scores[i,j] <= -232000 && scores[i,j] > int.MinValue)
+						if(scores[i,j] <= ProbabilisticComparisonEngine.BadScore && scores[i,j] > int.MinValue)
 							scores[i,j] = -score.MinIndividualScore;
 					}
 				}

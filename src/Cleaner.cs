@@ -38,8 +38,8 @@ namespace RecordLinkingFramework
       if (configElement != null)
       {
         options = new RecordLinkingOptions(configElement);
-        minCleanRank = options.GetOptionInt("minCleanRank", minCleanRank);
-        includeWindow = options.GetOptionInt("includeWindow", includeWindow);
+        minCleanRank = options.GetOptionInt(Options.MinCleanRank, minCleanRank);
+        includeWindow = options.GetOptionInt(Options.IncludeWindow, includeWindow);
       }
     }
 

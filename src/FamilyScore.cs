@@ -86,7 +86,7 @@ namespace RecordLinkingFramework
 				ComputeSpouseChildrenScore(consolidationTable, person1, person2, false, score);
 				
 				if(parentSibScore < 0 && spouseChildScore < 0)
-					totalScore = -232000;
+					totalScore = ProbabilisticComparisonEngine.BadScore;
 				// If person is include enough to consider that parents don't match and done have any match in children. 
 				else if(parentSibScore == 0 && bestChildrenScore != null 
 					&& bestSpouseScore.SpouseCategoryScore == 0
@@ -115,7 +115,7 @@ namespace RecordLinkingFramework
 				siblingsMatch = true;
 			}
 			else
-				totalScore = -232000;
+				totalScore = ProbabilisticComparisonEngine.BadScore;
 			if(pivotScore.TotalScore >= score.MinIndividualScore && siblingsMatch)
 			{
 				parentSibScore = score.MinIndividualScore*2;
@@ -259,7 +259,7 @@ namespace RecordLinkingFramework
 				if (PersonsAreSibs(person1, person2))
 				{
 					if (!SiblingsMatch(consolidationTable, person1, person2, score))
-						score4Parents = -232000;
+						score4Parents = ProbabilisticComparisonEngine.BadScore;
 				}
 				else
 				{
@@ -280,12 +280,12 @@ namespace RecordLinkingFramework
 						}
 						if (fatherScore.MatchResult != 0 || motherScore.MatchResult != 0 || sibSetCategoryScore != 0)
 						{
-							if(motherScore.MatchResult == -2 && fatherScore.MatchResult == 1 
+							if(motherScore.MatchResult == (int) MatchScore.ScoreBelowThreshold && fatherScore.MatchResult == (int) MatchScore.ScoreAboveThreshold 
 								&& fatherScore.TotalScore > score.MinFamilyScore)
 							{
 								motherScore.MatchResult = -1;
 							}
-							else if(fatherScore.MatchResult == -2 && motherScore.MatchResult == 1 
+							else if(fatherScore.MatchResult == (int) MatchScore.ScoreBelowThreshold && motherScore.MatchResult == (int) MatchScore.ScoreAboveThreshold 
 								&& motherScore.TotalScore > score.MinFamilyScore)
 							{
 								fatherScore.MatchResult = -1;

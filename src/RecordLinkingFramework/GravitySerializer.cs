@@ -125,7 +125,7 @@ namespace RecordLinkingFramework
 
             if (documentElement != null)
             {
-                if (source.DbId == 1030)
+                if (source.DbId == SourceRecord.MT_DBID)
                 {
                     XmlNode groupIdNode = documentElement.SelectSingleNode("//f[@id='F00039D1']/r");
                     source.GroupId = int.Parse(groupIdNode.InnerText);

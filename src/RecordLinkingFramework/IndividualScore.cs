@@ -115,14 +115,14 @@ namespace RecordLinkingFramework
         DeathDateScore = score.ComputeBestDateScore(AttributeType.DeathDate, areSiblings, person1, person2);
         DeathPlaceScore = score.ComputePlaceScore(consolidationTable, AttributeType.DeathPlace, areSiblings, person1, person2);
 
-        if (!areSiblings && TotalScore > 0 && TotalScore < score.MinIndividualScore && NameScore > 29 && NumFieldsMismatched == 0)
+        if (!areSiblings && TotalScore > 0 && TotalScore < score.MinIndividualScore && NameScore > ProbabilisticComparisonEngine.MinimumNameScore && NumFieldsMismatched == 0)
         {
           TotalScore = score.MinIndividualScore;
         }
       }
       else
       {
-        TotalScore = -232000;
+        TotalScore = ProbabilisticComparisonEngine.BadScore;
       }
 
       if (TotalScore == 0)

@@ -41,7 +41,7 @@ namespace RecordLinkingFramework
             Person person = null;
             try
             {
-                if (source.DbId != 7438)
+                if (source.DbId != SourceRecord.OWT_DBID)
                 {
                     throw new Exception("Request for non-OWT person with the OWTPersonManager.");
                 }  
@@ -58,7 +58,7 @@ namespace RecordLinkingFramework
                     XmlElement sourcesMessageNode = httpRequest.ExecuteXmlRequest(listRequest);
 					this.getPersonListSourcesStatisticTime += DateTime.Now.Subtract(startPersonListSourcesTime);
 
-                    person = new OwtSerializer(componentManager).Read(consolidationTable, walkTreeMessageNode, sourcesMessageNode, 7438);
+                    person = new OwtSerializer(componentManager).Read(consolidationTable, walkTreeMessageNode, sourcesMessageNode, SourceRecord.OWT_DBID);
                     this.getPersonStatisticCount++;
                 }
                 else

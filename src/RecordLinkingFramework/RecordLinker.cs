@@ -27,9 +27,9 @@ namespace RecordLinkingFramework
 		{
 			this.componentManager = componentManager;
 			RecordLinkingOptions options = new RecordLinkingOptions(configElement);
-			MaxPartitionSize = options.GetOptionInt("maxPartitionSize", 20);
-			PartitionScoreThreshold = options.GetOptionInt("partitionScoreThreshold", 300);
-			ComparisonScoreThreshold = options.GetOptionInt("comparisonScoreThreshold", 500);
+			MaxPartitionSize = options.GetOptionInt(Options.MaxPartitionSize, 20);
+			PartitionScoreThreshold = options.GetOptionInt(Options.PartitionScoreThreshold, 300);
+			ComparisonScoreThreshold = options.GetOptionInt(Options.ComparisonScoreThreshold, 500);
 		}
 
 		public void Dispose()

@@ -653,7 +653,7 @@ namespace RecordLinkingFramework
                         while (next != null)
                         {
                             var tempscore = ComputeNameScore(consolidationTable, gender, false, last.Value, next.Value, null, null);
-                            if (tempscore > 29)
+                            if (tempscore > ProbabilisticComparisonEngine.MinimumNameScore)
                             {
                                 last.Value.Attribute.Sources.AddRange(next.Value.Attribute.Sources);
                                 var temp = next;

@@ -27,7 +27,7 @@ namespace RecordLinkingFramework
             if (configElement != null)
             {
                 this.options = new RecordLinkingOptions(configElement);
-				considerationThreshold = options.GetOptionInt("considerationThreshold", considerationThreshold);
+				considerationThreshold = options.GetOptionInt(Options.ConsiderationThreshold, considerationThreshold);
 			}
         }
         #endregion

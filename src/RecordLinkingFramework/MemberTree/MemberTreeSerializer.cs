@@ -46,7 +46,7 @@ namespace RecordLinkingFramework
 
         private void ParseRelation(ConsolidationTable consolidationTable, int groupId, XmlElement relationElement, Dictionary<int, UniqueList<SourceRecord>> sourceTable, Person person, XmlElement personElement)
         {
-            SourceRecord relationRecord = new SourceRecord(XmlUtil.GetAttributeLong(relationElement, "rid"), 1030, groupId);
+            SourceRecord relationRecord = new SourceRecord(XmlUtil.GetAttributeLong(relationElement, "rid"), SourceRecord.MT_DBID, groupId);
 
             int role = XmlUtil.GetAttributeInt(relationElement, "role");
             switch (role)
@@ -93,7 +93,7 @@ namespace RecordLinkingFramework
             {
                 foreach (XmlElement otherWifeGroup in otherWifeGroups)
                 {
-                    SourceRecord otherWifeId = new SourceRecord(XmlUtil.GetAttributeLong(otherWifeGroup, "pid"), 1030, groupId);
+                    SourceRecord otherWifeId = new SourceRecord(XmlUtil.GetAttributeLong(otherWifeGroup, "pid"), SourceRecord.MT_DBID, groupId);
                     FamilyId parentFamilyId = new FamilyId(componentManager, person, otherWifeId);
                     FamilyRelation parentFamilyRelation = consolidationTable.GetFamily(parentFamilyId);
 
@@ -122,7 +122,7 @@ namespace RecordLinkingFramework
             {
                 foreach (XmlElement otherSpouseGroup in otherSpouseGroups)
                 {
-                    SourceRecord otherSpouseId = new SourceRecord(XmlUtil.GetAttributeLong(otherSpouseGroup, "rid"), 1030, groupId);
+                    SourceRecord otherSpouseId = new SourceRecord(XmlUtil.GetAttributeLong(otherSpouseGroup, "rid"), SourceRecord.MT_DBID, groupId);
                     if (isFather)
                     {
                         motherId = otherSpouseId;
@@ -248,7 +248,7 @@ namespace RecordLinkingFramework
             if (spouseIdNode != null)
             {
                 string spouseIdValue = XmlUtil.GetNodeValue(spouseIdNode);
-                SourceRecord spouseId = new SourceRecord(long.Parse(spouseIdValue), 1030, groupId);
+                SourceRecord spouseId = new SourceRecord(long.Parse(spouseIdValue), SourceRecord.MT_DBID, groupId);
 
                 XmlNode roleNode = personElement.SelectSingleNode("r[@rid='" + spouseIdValue + "']/@role");
                 if (roleNode != null)
@@ -348,7 +348,7 @@ namespace RecordLinkingFramework
                         else
                         {
                             long cid = XmlUtil.GetNodeLong(citationElement["cid"]);
-                            source = new SourceRecord(cid, 1030);
+                            source = new SourceRecord(cid, SourceRecord.MT_DBID);
                         }
                         UniqueList<SourceRecord> sourceRecordsList;
                         if (!sourceTable.TryGetValue(assertionIndex, out sourceRecordsList))
