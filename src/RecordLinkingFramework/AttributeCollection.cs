@@ -40,16 +40,16 @@ namespace RecordLinkingFramework
                 switch (el.Name)
                 {
                     case "name":
-                        Add((Attribute)new NameAttribute(el));
+                        Add(new NameAttribute(el));
                         break;
                     case "gender":
-                        Add((Attribute)new GenderAttribute(el));
+                        Add(new GenderAttribute(el));
                         break;
                     case "date":
-                        Add((Attribute)new EventDate(componentManager, el));
+                        Add(new EventDate(componentManager, el));
                         break;
                     case "place":
-                        Add((Attribute)new EventPlace(componentManager, el));
+                        Add(new EventPlace(componentManager, el));
                         break;
                 }
             }

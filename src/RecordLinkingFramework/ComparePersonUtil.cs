@@ -33,7 +33,6 @@ namespace RecordLinkingFramework
 		private void Run(string[] peopleStrings, bool displayTime)
 		{
 			ConsolidationTable consolidationTable = new ConsolidationTable(componentManager);
-			TimeSpan compareProfileTime = TimeSpan.Zero;
             DateTime profileStartTime = DateTime.Now;
 			Person firstPerson = consolidationTable.GetPerson(new SourceRecord(peopleStrings[0]));
             if (firstPerson.Attributes.Count != 0 || firstPerson.Marriages.Count != 0 || firstPerson.Parents.Count != 0)
@@ -51,7 +50,7 @@ namespace RecordLinkingFramework
             }
 
 			if(displayTime)
-				compareProfileTime += PrintTime("Profile", profileStartTime, 1);
+				PrintTime("Profile", profileStartTime, 1);
 		}
 	}
 }

@@ -85,7 +85,7 @@ namespace RecordLinkingFramework
 		/// Initializes an Instance of the components
 		/// </summary>
 		public ComponentManager(TextReader reader)
-			: this(reader, (string)null, (ICachingProvider)null)
+			: this(reader, null, null)
 		{
 
 		}
@@ -93,7 +93,7 @@ namespace RecordLinkingFramework
 		/// Initializes an Instance of the components
 		/// </summary>
 		public ComponentManager(ICachingProvider cachingProvider, TextReader reader)
-			: this(reader, (string)null, cachingProvider)
+			: this(reader, null, cachingProvider)
 		{
 
 		}
@@ -102,7 +102,7 @@ namespace RecordLinkingFramework
 		/// Initializes an Instance of the components
 		/// </summary>
 		public ComponentManager(TextReader reader, string environment)
-			: this(reader, environment, (ICachingProvider)null)
+			: this(reader, environment, null)
 		{
 
 		}

@@ -214,7 +214,7 @@ namespace RecordLinkingFramework
 
             int personID = Int32.Parse(ParseId(currentInfo.Command));
 
-            Person person = new Person(new SourceRecord((Int64)personID, 0));
+            Person person = new Person(new SourceRecord(personID, 0));
 
             while(currentInfo.Depth > depth)
             {

@@ -136,10 +136,8 @@ namespace RecordLinkingFramework
 
             if (Monitor.IsMonitoring(ReportingLevel.Verbose))
             {
-                string results = (retVal.Length > 0) ? retVal[0].Source + ", " + retVal[0].Score : "No results";
-
                 Monitor.Event(MonitorEvent.Unspecified, ReportingLevel.Verbose, "Partition Query", query);
-                 }
+            }
             return retVal;
         }
 
@@ -202,7 +200,6 @@ namespace RecordLinkingFramework
 
             // Go to Gravity to translate SIDs into PIDs.
             XmlElement responseElement = componentManager.GravityConnector.MakeRequest(gravityMessage, PoolTypes.DocumentStore);
-            List<Person> persons = new List<Person>();
             int index = 0;
             XmlNodeList documentNodes = responseElement.SelectNodes("/package/response/d");
             foreach (XmlElement documentNode in documentNodes)
@@ -216,7 +213,6 @@ namespace RecordLinkingFramework
                     if (person != null)
                     {
                         consolidationTable.AddPerson(person);
-                        persons.Add(person);
                     }
                 }
                 index++;

@@ -248,7 +248,6 @@ namespace RecordLinkingFramework
 
 
             // add children to person's parent-marriages
-            ChildRelation personRelation = new ChildRelation(person.Source);
             if (fathersIds.Count > 0)
             {
                 foreach (SourceRecord fatherId in fathersIds)

@@ -322,8 +322,7 @@ namespace RecordLinkingFramework
 
 			if (normalizeResult)
 			{
-				int tmpResult = ScaleScore(result);
-				result = tmpResult;
+				result = ScaleScore(result);
 			}
 
 			return result;

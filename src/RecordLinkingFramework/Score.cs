@@ -923,7 +923,7 @@ namespace RecordLinkingFramework
             {
                 if (nameScores[i] <= 0)
                 {
-                    nameScores[i] =- 1;
+                    nameScores[i] = -1;
                 }
             }
 

@@ -92,7 +92,7 @@ namespace RecordLinkingFramework
 					}
 				}
 			}
-			Int32 totalScore = (Int32)((double) nameScore * 0.45 + birthDateScore * 0.25 + fatherScore * 0.15 + motherScore * 0.15);
+			Int32 totalScore = (Int32)(nameScore * 0.45 + birthDateScore * 0.25 + fatherScore * 0.15 + motherScore * 0.15);
 			return totalScore;
         }
 

@@ -89,7 +89,7 @@ namespace RecordLinkingFramework
 			{
 				for(int i=1; i<1000; i += 50)
 				{
-					RecordLinkingFramework.TestCompareUtil.ComputePrecisionRecallCurve(i, testInfos, false);
+					ComputePrecisionRecallCurve(i, testInfos, false);
 				}
 			}
 		}

@@ -283,7 +283,6 @@ namespace RecordLinkingFramework
 					break;
 				case WeightTableType.Place:
 					{
-						weights = null;
 						weights = (WeightSet)placeTable[name.ToLower()];
 						if (weights == null)
 						{
@@ -581,7 +580,6 @@ namespace RecordLinkingFramework
 
 			return namePairs;
 		}
-		#region code
 		private static string FindCommonCharacters(string string1, string string2, int halfLength)
 		{
 			// Cache the value and check first if this was odne previously
@@ -595,7 +593,6 @@ namespace RecordLinkingFramework
 				}
 			}
 
-			string reversed = string2;
 			string commonString = "";
 
 			for (int i = 0; i < string1.Length; i++)
@@ -785,7 +782,6 @@ namespace RecordLinkingFramework
 			}
 			return commonString;
 		}
-		#endregion
 		private static bool ContainsCachingValue(string key)
 		{
 			return _cachingProvider != null && _cachingProvider.IsAlive && _cachingProvider.Contains(key);
