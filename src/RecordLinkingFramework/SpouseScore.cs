@@ -26,7 +26,7 @@ namespace RecordLinkingFramework
       spouseIndividualScore = new IndividualScore();
     }
 
-    // The idea here is that pivot is the person making the pitch and the guess is if there is a spouse to pitch. Eg. the score comes one level closer to guess.
+    // The idea here is that pivot is the person making the match and the guess is if there is a spouse to match. Eg. the score comes one level closer to guess.
     public SpouseScore(ConsolidationTable consolidationTable, Person spouse1, Person spouse2, Person person1, Person person2, IndividualScore pivotIndividualScore, Score score)
       : this()
     {
@@ -38,7 +38,7 @@ namespace RecordLinkingFramework
           {
             // if either person has no parents, we'll just settle for name match to boost their score
             if (pivotIndividualScore.TotalScore > 0 && // both record aren't hard negative matches
-                pivotIndividualScore.TotalScore < score.MinIndividualScore && // the two pivot records do not match (pitch must be below threshold)
+                pivotIndividualScore.TotalScore < score.MinIndividualScore && // the two pivot records do not match (their score must be below threshold)
                 pivotIndividualScore.NameScore >= score.MinIndividualScore)   // but they do have strong names
                                                                           // bump their score up to threshold which should result in a strong consolidation
             {
