@@ -313,8 +313,7 @@ namespace RecordLinkingFramework
               XmlNode exception = document.SelectSingleNode("/package/response/exception");
               if (exception != null)
               {
-                this.socket.Close();
-                this.socket = null;
+                Close();
               }
             }
           }
@@ -322,11 +321,7 @@ namespace RecordLinkingFramework
           {
             error = "<package><response><exception type='ServerNotAvailable' message='" + SecurityElement.Escape(e.Message) + "' /></response></package>";
             NextAttemptTime = DateTime.Now.Add(RetryWaitPeriod);
-            if (this.socket != null)
-            {
-              this.socket.Close();
-              this.socket = null;
-            }
+            Close();
           }
         }
         if (package == null)
